@@ -49,7 +49,7 @@ namespace MiriTor.Core
 
         public Cell Get(string name) => Cells.TryGetValue(name, out var c) ? c : null;
 
-        public double Num(string name, double def)
+        public double Num(string name, double def = 0)
         {
             var c = Get(name);
             return c != null && c.TryNum(out double d) ? d : def;

@@ -5,8 +5,6 @@ using System.Reflection;
 
 namespace MiriTor.Core
 {
-    public enum LogLevel { Debug, Info, Warn, Error }
-
     /// <summary>
     /// Small static logger. <see cref="Init"/> once at startup to open a
     /// per-day file and write a banner with the app version and runtime.

@@ -129,7 +129,7 @@ namespace MiriTor.Core
         public bool IsThemed(string name) => Find(name)?.IsThemed == true;
 
         /// <summary>Numeric cell, or the default when absent/unparsable.</summary>
-        public double Num(string name, double def)
+        public double Num(string name, double def = 0)
         {
             var c = Find(name);
             return c != null && c.TryNum(out double d) ? d : def;
