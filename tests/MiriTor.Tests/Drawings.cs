@@ -150,9 +150,9 @@ namespace MiriTor.Tests
             return b;
         }
 
-        /// <summary>A Visio 2003 (version 11) .vsd: one page 8 × 5 in holding shape 1, a rectangle at pin (3, 2), 2 × 1,
-        /// filled blue, with the text "Hello vsd".</summary>
-        public static string Vsd(string file, int version = 11)
+        /// <summary>A Visio 2003 (version 11) .vsd: one page 8 × 5 drawing units at 1 : drawingScale, holding shape 1, a
+        /// rectangle at pin (3, 2), 2 × 1, filled blue, with the text "Hello vsd".</summary>
+        public static string Vsd(string file, int version = 11, double drawingScale = 1)
         {
             var shape = new byte[54];
             foreach (int off in new[] { 10, 18, 26, 34, 42, 50 }) BitConverter.GetBytes(uint.MaxValue).CopyTo(shape, off);
@@ -163,7 +163,7 @@ namespace MiriTor.Tests
             var shapes = Concat(Chunk(72, 1, shape), Chunk(155, 1, xform), Chunk(134, 1, fill), Chunk(137, 0, new byte[] { 0 }),
                 Chunk(138, 1, Doubles(19, 0, 0)), Chunk(139, 2, Doubles(19, 2, 0)), Chunk(139, 3, Doubles(19, 2, 1)), Chunk(139, 4, Doubles(19, 0, 1)), Chunk(139, 5, Doubles(19, 0, 0)),
                 Chunk(14, 1, text));
-            var props = Chunk(146, 0, Doubles(55, 8, 5, 0, 0, 1, 1));
+            var props = Chunk(146, 0, Doubles(55, 8, 5, 0, 0, 1, drawingScale));
 
             // VisioDocument stream: header, then the streams, then the pointer streams that reach them.
             var s = new List<byte>(new byte[64]);

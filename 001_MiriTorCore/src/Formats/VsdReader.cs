@@ -516,6 +516,7 @@ namespace MiriTor.Core.Formats
                             SetNum("ShdwOffsetX", D(b, 19));
                             // The sign is flipped here.
                             SetNum("ShdwOffsetY", -D(b, 28)); // page shadow offsets are also positive-up
+                            SetNum("PageScale", D(b, 37)); SetNum("DrawingScale", D(b, 46));
                         }
                         break;
                     case 137: // Geometry section flags
