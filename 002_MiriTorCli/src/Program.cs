@@ -28,7 +28,7 @@ namespace MiriTor.Cli
             System.Threading.Thread.CurrentThread.CurrentCulture = System.Globalization.CultureInfo.InvariantCulture;
             // UTF-8 output lets shape text, file names and the "…" from Short print intact instead
             // of falling back to the console code page.
-            System.Console.OutputEncoding = System.Text.Encoding.UTF8;
+            System.Console.OutputEncoding = new System.Text.UTF8Encoding(false);
             // Every command needs a verb and one argument, so fewer than two arguments prints
             // usage and exits with 1.
             if (args.Length < 2) return Usage();
@@ -147,13 +147,18 @@ namespace MiriTor.Cli
 
         private static void DumpShape(Shape s, int depth)
         {
-            string ind = new string(' ', depth * 2);
+            System.Console.WriteLine(DumpLine(s, new string(' ', depth * 2)));
+            foreach (var c in s.Children) DumpShape(c, depth + 1);
+        }
+
+        /// <summary>The one line that dump prints for a shape.</summary>
+        private static string DumpLine(Shape s, string ind)
+        {
             var sections = s.Geometry();
-            System.Console.WriteLine(string.Format("{0}#{1} {2} '{3}' master={4}/{5}{6} pin=({7:0.###},{8:0.###}) size={9:0.###}x{10:0.###} ang={11:0.###} geom={12} rows={13} text={14}",
+            return string.Format("{0}#{1} {2} '{3}' master={4}/{5}{6} pin=({7:0.###},{8:0.###}) size={9:0.###}x{10:0.###} ang={11:0.###} geom={12} rows={13} text={14}",
                 ind, s.ID, s.Type, s.EffectiveName, s.MasterId, s.MasterShapeId, s.Virtual ? " virtual" : "",
                 s.Num("PinX"), s.Num("PinY"), s.Num("Width"), s.Num("Height"), s.Num("Angle"),
-                sections.Count, sections.Sum(g => g.Rows.Count), s.EffectiveText == null ? "-" : "\"" + Short(s.EffectiveText.Plain) + "\""));
-            foreach (var c in s.Children) DumpShape(c, depth + 1);
+                sections.Count, sections.Sum(g => g.Rows.Count), s.EffectiveText == null ? "-" : "\"" + Short(s.EffectiveText.Plain) + "\"");
         }
 
         /// <summary>
@@ -161,6 +166,90 @@ namespace MiriTor.Cli
         /// characters is cut to 40 plus "…".
         /// </summary>
         private static string Short(string t) { t = (t ?? "").Replace("\n", "/").Replace("\r", ""); return t.Length > 40 ? t.Substring(0, 40) + "…" : t; }
+
+        /// <summary>All shape text, page by page: a line for each page, then each shape with text and its ID.</summary>
+        private static int Text(string path)
+        {
+            var doc = VisioReader.Open(path);
+            for (int i = 0; i < doc.Pages.Count; i++)
+            {
+                var p = doc.Pages[i];
+                System.Console.WriteLine("== page " + (i + 1) + " " + p.Name + (p.IsBackground ? " (background)" : ""));
+                foreach (var s in p.AllShapes())
+                {
+                    string t = Shown(s.EffectiveText).Trim();
+                    if (t.Length > 0) System.Console.WriteLine("#" + s.ID + "  " + t.Replace("\n", "\n    "));
+                }
+            }
+            return 0;
+        }
+
+        /// <summary>The text as it shows: each U+FFFC of .vsd text becomes the next field value, every line break a line feed.</summary>
+        private static string Shown(TextBody body)
+        {
+            if (body == null) return "";
+            var sb = new StringBuilder();
+            int field = 0;
+            foreach (char c in body.Plain)
+                if (c != '\uFFFC' || !body.ByCounts) sb.Append(c);
+                else if (body.FieldValues != null && field < body.FieldValues.Count) sb.Append(body.FieldValues[field++]);
+                else field++;
+            return sb.ToString().Replace("\r\n", "\n").Replace('\r', '\n').Replace('\u2028', '\n').Replace('\u2029', '\n').Replace('\v', '\n');
+        }
+
+        /// <summary>One shape: its dump line, effective cells, sections, geometry, text and resolved formatting.</summary>
+        private static int ShapeInfo(string path, int pageIndex, int id)
+        {
+            var doc = VisioReader.Open(path);
+            var page = doc.Page(pageIndex);
+            if (page == null) { System.Console.Error.WriteLine("no page " + (pageIndex + 1) + " (the drawing has " + doc.Pages.Count + ")"); return 1; }
+            var s = page.AllShapes().FirstOrDefault(x => x.ID == id);
+            if (s == null) { System.Console.Error.WriteLine("no shape with ID " + id + " on page " + (pageIndex + 1)); return 1; }
+            System.Console.WriteLine(DumpLine(s, ""));
+
+            var styles = new System.Collections.Generic.List<Sheet>();
+            foreach (var sheet in s.Chain())
+                foreach (var kind in new[] { CellKind.Line, CellKind.Fill, CellKind.Text })
+                {
+                    int guard = 0;
+                    for (var st = kind == CellKind.Line ? sheet.LineStyle : kind == CellKind.Fill ? sheet.FillStyle : sheet.TextStyle; st != null && guard++ < 24 && !styles.Contains(st); st = (st as StyleSheet)?.Parent(kind))
+                        styles.Add(st);
+                }
+            System.Console.WriteLine("cells");
+            foreach (var name in s.Chain().Concat(styles).SelectMany(x => x.Cells.Keys).Distinct().OrderBy(n => n, StringComparer.Ordinal))
+            {
+                var c = s.Find(name);
+                if (c == null) continue;
+                string from = s.Cells.ContainsKey(name) ? "own" : s.Chain().Any(x => x.Cells.ContainsKey(name)) ? "master" : "style";
+                System.Console.WriteLine(string.Format("  {0,-26} {1,-14} {2,-6} {3,-7}{4}", name, c.V, c.U ?? "", from, c.F != null ? "  = " + c.F : ""));
+            }
+            foreach (var name in s.Chain().SelectMany(x => x.Sections.Values).Where(x => x.N != "Geometry").Select(x => x.N).Distinct().OrderBy(n => n, StringComparer.Ordinal))
+            {
+                System.Console.WriteLine("section " + name);
+                foreach (var r in s.MergedRows(name)) System.Console.WriteLine("  " + (r.N ?? "#" + r.IX) + (r.T != null ? " " + r.T : "") + "  " + RowCells(r));
+            }
+            foreach (var g in s.Geometry())
+            {
+                System.Console.WriteLine("geometry " + g.IX + (g.Cells.Count > 0 ? "  " + string.Join(" ", g.Cells.Select(kv => kv.Key + "=" + kv.Value.V)) : ""));
+                foreach (var r in g.Rows) System.Console.WriteLine("  " + r.IX + " " + r.T + "  " + RowCells(r));
+            }
+            if (s.EffectiveText != null) System.Console.WriteLine("text     \"" + Shown(s.EffectiveText).Replace("\n", "\\n") + "\"");
+            var sr = new StyleResolver(doc, page);
+            var line = sr.Line(s);
+            var fill = sr.Fill(s);
+            var shadow = sr.Shadow(s);
+            System.Console.WriteLine(string.Format("line     {0} pattern {1} color {2} weight {3:0.####} in  arrows {4}/{5} sizes {6}/{7} cap {8}",
+                line.Visible ? "visible" : "hidden", line.Pattern, Argb(line.Color), line.Weight, line.BeginArrow, line.EndArrow, line.BeginSize, line.EndSize, line.Cap));
+            System.Console.WriteLine(string.Format("fill     {0} pattern {1} fore {2} back {3}{4}",
+                fill.Visible ? "visible" : "hidden", fill.Pattern, Argb(fill.Fore), Argb(fill.Back),
+                fill.Stops == null ? "" : (fill.Radial ? "  radial" : "  angle " + fill.AngleDeg.ToString("0.##")) + " stops " + string.Join(" ", fill.Stops.Select(st => st.Key.ToString("0.##") + ":" + Argb(st.Value)))));
+            System.Console.WriteLine(string.Format("shadow   {0} color {1} offset {2:0.####},{3:0.####}", shadow.Visible ? "visible" : "hidden", Argb(shadow.Color), shadow.OffX, shadow.OffY));
+            return 0;
+        }
+
+        private static string RowCells(Row r) => string.Join(" ", r.Cells.Select(kv => kv.Key + "=" + kv.Value.V + (kv.Value.F != null && kv.Value.F != kv.Value.V ? " (" + kv.Value.F + ")" : "")));
+
+        private static string Argb(System.Drawing.Color c) => "#" + (c.A == 255 ? "" : c.A.ToString("x2")) + c.R.ToString("x2") + c.G.ToString("x2") + c.B.ToString("x2");
 
         /// <summary>Open every Visio file under the folder, render every page, report how it went.</summary>
         private static int Batch(string folder, string outDir, double dpi)
