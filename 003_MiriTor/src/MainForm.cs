@@ -10,6 +10,7 @@ using MiriTor.Core;
 using MiriTor.Core.Formats;
 using MiriTor.Core.Render;
 using MiriTor.Ui;
+using Theme = MiriTor.Ui.Theme;
 
 namespace MiriTor
 {
@@ -333,8 +334,8 @@ namespace MiriTor
             // Sends EM_SETCUEBANNER with wParam 1, so the hint stays visible while the box has
             // focus; if the handle does not exist yet, the message is deferred until
             // HandleCreated, because a message to an uncreated handle would be lost.
-            if (t.IsHandleCreated) SendMessage(t.Handle, 0x1501, new IntPtr(1), cue);
-            else t.HandleCreated += (_, _) => SendMessage(t.Handle, 0x1501, new IntPtr(1), cue);
+            if (t.IsHandleCreated) try { SendMessage(t.Handle, 0x1501, new IntPtr(1), cue); } catch { }
+            else t.HandleCreated += (_, _) => { try { SendMessage(t.Handle, 0x1501, new IntPtr(1), cue); } catch { } };
         }
 
         private void Restyle()
@@ -389,6 +390,7 @@ namespace MiriTor
             try { loaded = await Task.Run(() => VisioReader.Open(path)); }
             catch (Exception ex) { err = ex; }
             UseWaitCursor = false;
+            _status = null;
 
             if (err != null)
             {
@@ -548,6 +550,19 @@ namespace MiriTor
         }
 
         private void SetStatus(string s) { _status = s; UpdateStatus(); }
+
+        /// <summary>Left: what is loading, else the open drawing with the hint, else ready. Right: the pointer's
+        /// place on the page while it is over it, else the page's size.</summary>
+        private void UpdateStatus()
+        {
+            _lblStatusLeft.Text = _status ?? (_doc != null
+                ? Strings.Get("opened", Path.GetFileName(_doc.FilePath), _doc.Format, _doc.Pages.Count) + "   ·   " + Strings.Get("status_hint")
+                : Strings.Get("status_ready"));
+            var page = CurrentPage;
+            _lblStatusRight.Text = _cursorText.Length > 0 ? _cursorText
+                : page != null ? Strings.Get("status_size", (page.Width * 25.4).ToString("0", System.Globalization.CultureInfo.CurrentCulture),
+                    (page.Height * 25.4).ToString("0", System.Globalization.CultureInfo.CurrentCulture)) : "";
+        }
 
         // ------------------------------------------------------------- find
 

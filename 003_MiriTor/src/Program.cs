@@ -3,6 +3,7 @@ using System.Linq;
 using System.Windows.Forms;
 using MiriTor.Core;
 using MiriTor.Ui;
+using Theme = MiriTor.Ui.Theme;
 using Velopack;
 
 namespace MiriTor

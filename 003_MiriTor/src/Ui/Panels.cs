@@ -209,6 +209,36 @@ partial class InfoPanel : Panel
         return t.Length > 4000 ? t.Substring(0, 4000) + "…" : t;
     }
 
+    void ShapeRows(Shape s)
+    {
+        Row(Strings.Get("f_name"), s.EffectiveName);
+        Row(Strings.Get("f_master"), s.EffectiveMaster?.DisplayName);
+        Row(Strings.Get("f_id"), s.ID.ToString(CultureInfo.CurrentCulture));
+        string type = s.IsGroup ? "t_group" : s.Type == "Foreign" ? "t_foreign" : s.Type == "Guide" ? "t_guide" : s.Find("BeginX") != null ? "t_line" : "t_shape";
+        Row(Strings.Get("f_type"), Strings.Get(type));
+        Row(Strings.Get("f_pos"), Mm(s.Num("PinX")) + "; " + Mm(s.Num("PinY")) + " mm");
+        Row(Strings.Get("f_size"), Mm(s.Num("Width")) + " × " + Mm(s.Num("Height")) + " mm");
+        Row(Strings.Get("f_angle"), (s.Num("Angle") * 180 / Math.PI).ToString("0.#", CultureInfo.CurrentCulture) + "°");
+        Row(Strings.Get("f_text"), ShapeText(s));
+        var data = s.MergedRows("Property");
+        if (data.Count > 0)
+        {
+            Sub(Strings.Get("f_data"));
+            foreach (var r in data) Row(Label(r), FormatValue(r, r.Get("Value")?.V ?? ""));
+        }
+        var links = s.MergedRows("Hyperlink");
+        if (links.Count > 0)
+        {
+            Sub(Strings.Get("f_links"));
+            foreach (var r in links)
+            {
+                string? sub = r.Get("SubAddress")?.V;
+                Row(r.Get("Description")?.V is { Length: > 0 } d ? d : Label(r), r.Get("Address")?.V + (string.IsNullOrEmpty(sub) ? "" : "#" + sub));
+            }
+        }
+        if (s.IsGroup) Row(Strings.Get("f_members"), s.Children.Count.ToString(CultureInfo.CurrentCulture));
+    }
+
     void DocRows()
     {
         var doc = _doc!;
