@@ -35,10 +35,11 @@ namespace MiriTor
                     using (var su = app.CreateSubKey("SupportedTypes"))
                         foreach (string e in Exts) su.SetValue(e, "");
                 }
-                // Per extension: OpenWithProgids (= "Open with" list).
+                // Per extension: OpenWithProgids (= "Open with" list). Only the value's name counts; an empty
+                // binary value serves as well as REG_NONE, which Mono's registry cannot store.
                 foreach (string e in Exts)
                     using (var k = classes.CreateSubKey(e + @"\OpenWithProgids"))
-                        k.SetValue(ProgId, new byte[0], RegistryValueKind.None);
+                        k.SetValue(ProgId, new byte[0], RegistryValueKind.Binary);
             }
             // Without this notification Explorer keeps showing the old associations until it
             // refreshes.
