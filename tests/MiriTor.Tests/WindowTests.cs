@@ -131,6 +131,24 @@ namespace MiriTor.Tests
         }
 
         [Fact]
+        public void Add_to_Open_with_writes_the_keys_and_says_so()
+        {
+            // The keys go to the user's own registry: what this test adds, it takes away again.
+            bool before = FileAssoc.IsRegistered;
+            Run(f => { }, f =>
+            {
+                var more = (ContextMenuStrip)typeof(MainForm).GetField("_moreMenu", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f);
+                more.Items["assoc"].PerformClick();
+                Assert.Contains(Strings.Get("assoc_done"), Texts(f));
+                Assert.True(FileAssoc.IsRegistered);
+                using (var k = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Classes\Applications\JalteVel.exe"))
+                    Assert.Equal("BELSAVEL Visio Viewer", k.GetValue("FriendlyAppName"));
+                Assert.NotNull(Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Classes\.vsdx\OpenWithProgids"));
+                if (!before) FileAssoc.Unregister();
+            });
+        }
+
+        [Fact]
         public void Click_on_a_shape_selects_it_and_a_click_beside_it_clears()
         {
             Run(f => { }, f =>
