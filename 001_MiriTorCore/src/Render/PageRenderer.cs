@@ -328,8 +328,7 @@ namespace MiriTor.Core.Render
                 col = _doc.PaletteColor((int)n - 1);
             }
             else col = sr.ParseColor(c);
-            var trans = s.Num("TextBkgndTrans");
-            return col == null || trans <= 0 ? col : Color.FromArgb((int)Math.Round(col.Value.A * (1 - Math.Min(1, trans))), col.Value);
+            return col == null ? col : StyleResolver.WithTrans(col.Value, s.Num("TextBkgndTrans"));
         }
 
         /// <summary>The text as paragraphs of formatted runs: .vsdx/.vdx runs by their Cp/Pp rows, .vsd text

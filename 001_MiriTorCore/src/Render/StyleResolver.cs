@@ -48,7 +48,7 @@ namespace MiriTor.Core.Render
         /// <summary>Rounds and clamps a colour component to 0..255.</summary>
         static int Clamp255(double v) => (int)Math.Max(0, Math.Min(255, Math.Round(v)));
 
-        static Color WithTrans(Color c, double trans)
+        internal static Color WithTrans(Color c, double trans)
         {
             if (trans <= 0) return c;
             // Transparency scales alpha, and values above 1 give full transparency. For example,
