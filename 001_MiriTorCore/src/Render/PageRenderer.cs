@@ -50,7 +50,8 @@ namespace MiriTor.Core.Render
             if (o.BackgroundPages)
             {
                 var backs = new List<Page>();
-                for (var b = _page.BackPage; b != null && !backs.Contains(b) && b != _page; b = b.BackPage) backs.Add(b);
+                // Link has already broken background loops, so the chain ends.
+                for (var b = _page.BackPage; b != null; b = b.BackPage) backs.Add(b);
                 for (int i = backs.Count - 1; i >= 0; i--) DrawPage(g, view, backs[i], o, false);
             }
             DrawPage(g, view, _page, o, o.RecordHits);
@@ -129,7 +130,7 @@ namespace MiriTor.Core.Render
             var a = new Pt(r.Num("X"), r.Num("Y"));
             var d = new Pt(r.Num("A"), r.Num("B")) - a;
             if (d.Len < 1e-12) return;
-            var reach = d * (2 * (page.Width + page.Height + (toPage.Apply(a)).Len) / d.Len);
+            var reach = d * (2 * (page.Width + page.Height + toPage.Apply(a).Len) / d.Len);
             path.MoveTo(a - reach);
             path.LineTo(a + reach);
         }
