@@ -80,6 +80,14 @@ namespace MiriTor.Tests
         }
 
         [Fact]
+        public void Visio_2000_vsd_shows_palette_colours_and_field_values()
+        {
+            var file = Vsd(Path.Combine(TempDir(), "v6.vsd"), 6);
+            Assert.Contains("fill     visible pattern 1 fore #0000ff", Run("shape", file, "--page", "1", "--id", "1").Out);
+            Assert.Contains("#1  Hello vsd 2.5", Run("text", file).Out);
+        }
+
+        [Fact]
         public void Batch_reports_opened_and_failed_files_with_exit_code_3()
         {
             var dir = TempDir();

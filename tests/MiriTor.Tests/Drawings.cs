@@ -151,7 +151,8 @@ namespace MiriTor.Tests
         }
 
         /// <summary>A Visio 2003 (version 11) .vsd: one page 8 × 5 drawing units at 1 : drawingScale, holding shape 1, a
-        /// rectangle at pin (3, 2), 2 × 1, filled blue, with the text "Hello vsd".</summary>
+        /// rectangle at pin (3, 2), 2 × 1, filled blue, with the text "Hello vsd". Below version 11 (Visio 2000) the fill
+        /// is palette index 4 alone and the text ANSI, "Hello vsd " and a field of value 2.5.</summary>
         public static string Vsd(string file, int version = 11, double drawingScale = 1)
         {
             var shape = new byte[54];
@@ -160,9 +161,18 @@ namespace MiriTor.Tests
             var xform = Doubles(65, 3, 2, 2, 1, 1, 0.5, 0);
             var fill = new byte[22]; fill[1] = 0; fill[2] = 0; fill[3] = 255; fill[10] = 1;
             var text = new byte[8].Concat(Encoding.Unicode.GetBytes("Hello vsd\0")).ToArray();
+            var field = new byte[0];
+            if (version < 11)
+            {
+                fill[0] = 4; fill[3] = 0;
+                text = new byte[8].Concat(Encoding.ASCII.GetBytes("Hello vsd \x1e\0")).ToArray();
+                var value = new byte[16];
+                BitConverter.GetBytes(2.5).CopyTo(value, 8);
+                field = Chunk(161, 1, value);
+            }
             var shapes = Concat(Chunk(72, 1, shape), Chunk(155, 1, xform), Chunk(134, 1, fill), Chunk(137, 0, new byte[] { 0 }),
                 Chunk(138, 1, Doubles(19, 0, 0)), Chunk(139, 2, Doubles(19, 2, 0)), Chunk(139, 3, Doubles(19, 2, 1)), Chunk(139, 4, Doubles(19, 0, 1)), Chunk(139, 5, Doubles(19, 0, 0)),
-                Chunk(14, 1, text));
+                field, Chunk(14, 1, text));
             var props = Chunk(146, 0, Doubles(55, 8, 5, 0, 0, 1, drawingScale));
 
             // VisioDocument stream: header, then the streams, then the pointer streams that reach them.

@@ -398,6 +398,8 @@ namespace MiriTor.Core.Formats
             }
 
             static string Hex(byte r, byte g, byte b) { return "#" + r.ToString("x2") + g.ToString("x2") + b.ToString("x2"); }
+            // A colour is a palette index byte then RGB; version 6 files hold the index alone.
+            string Col(byte[] b, int i) { return _ver < 11 ? b[i].ToString(CultureInfo.InvariantCulture) : Hex(b[i + 1], b[i + 2], b[i + 3]); }
 
             void ChunkCore(uint type, int id, byte[] b, int streamIndex)
             {
@@ -581,7 +583,7 @@ namespace MiriTor.Core.Formats
                 if (b.Length >= 42)
                 {
                     bool use = b[37] != 0;
-                    _sheet.Set("TextBkgnd", use ? Hex(b[38], b[39], b[40]) : "0");
+                    _sheet.Set("TextBkgnd", use ? Col(b, 37) : "0");
                     if (use) SetNum("TextBkgndTrans", b[41] / 255.0);
                 }
                 if (b.Length >= 51) SetNum("DefaultTabStop", D(b, 43));
@@ -712,7 +714,8 @@ namespace MiriTor.Core.Formats
                     // The raw bytes are kept so Finish() can decode them again with the font's
                     // codepage.
                     _ansiText[sh] = raw;
-                    s = _ansi.GetString(raw);
+                    // A field's place is 0x1E in ANSI text, U+FFFC in UTF-16.
+                    s = _ansi.GetString(raw).Replace('\x1e', '\uFFFC');
                 }
                 int nul = s.IndexOf('\0');
                 if (nul >= 0) s = s.Substring(0, nul);
@@ -724,7 +727,7 @@ namespace MiriTor.Core.Formats
                 sh.Text = t;
             }
 
-            // Character record: count u32, font index u16, colour RGB at 7, transparency,
+            // Character record: count u32, font index u16, colour index at 6 and RGB at 7, transparency,
             // style bits, case, position, size f64 at 18.
             void CharIX(int id, byte[] b)
             {
@@ -735,7 +738,7 @@ namespace MiriTor.Core.Formats
                 row.SetNum("Count", U32(b, 0));
                 int fi = U16(b, 4);
                 row.SetNum("Font", fi);
-                row.Set("Color", Hex(b[7], b[8], b[9]), null);
+                row.Set("Color", Col(b, 6), null);
                 if (b[10] != 0) row.SetNum("ColorTrans", b[10] / 255.0);
                 int style = b[11] & 0x0F;
                 row.SetNum("Style", style);
@@ -823,7 +826,7 @@ namespace MiriTor.Core.Formats
             {
                 if (_sheet == null || b.Length < 15) return;
                 SetNum("LineWeight", D(b, 1));
-                _sheet.Set("LineColor", Hex(b[10], b[11], b[12]), null);
+                _sheet.Set("LineColor", Col(b, 9), null);
                 SetNum("LineColorTrans", b[13] / 255.0);
                 SetNum("LinePattern", b[14]);
                 if (b.Length >= 29)
@@ -839,14 +842,14 @@ namespace MiriTor.Core.Formats
             void Fill(byte[] b)
             {
                 if (_sheet == null || b.Length < 22) return;
-                _sheet.Set("FillForegnd", Hex(b[1], b[2], b[3]));
+                _sheet.Set("FillForegnd", Col(b, 0));
                 SetNum("FillForegndTrans", b[4] / 255.0);
-                _sheet.Set("FillBkgnd", Hex(b[6], b[7], b[8]));
+                _sheet.Set("FillBkgnd", Col(b, 5));
                 SetNum("FillBkgndTrans", b[9] / 255.0);
                 SetNum("FillPattern", b[10]);
-                _sheet.Set("ShdwForegnd", Hex(b[12], b[13], b[14]));
+                _sheet.Set("ShdwForegnd", Col(b, 11));
                 SetNum("ShdwForegndTrans", b[15] / 255.0);
-                _sheet.Set("ShdwBkgnd", Hex(b[17], b[18], b[19]));
+                _sheet.Set("ShdwBkgnd", Col(b, 16));
                 SetNum("ShdwPattern", b[21]);
             }
 
@@ -957,7 +960,7 @@ namespace MiriTor.Core.Formats
                     // that has since been split is left alone.
                     if (enc != null && kv.Key.Text != null && kv.Key.Text.Runs.Count == 1)
                     {
-                        string s = enc.GetString(kv.Value);
+                        string s = enc.GetString(kv.Value).Replace('\x1e', '\uFFFC');
                         int nul = s.IndexOf('\0');
                         kv.Key.Text.Runs[0].Text = nul >= 0 ? s.Substring(0, nul) : s;
                     }
