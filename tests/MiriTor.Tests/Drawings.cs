@@ -159,12 +159,13 @@ namespace MiriTor.Tests
             foreach (int off in new[] { 10, 18, 26, 34, 42, 50 }) BitConverter.GetBytes(uint.MaxValue).CopyTo(shape, off);
             BitConverter.GetBytes(0u).CopyTo(shape, 10);
             var xform = Doubles(65, 3, 2, 2, 1, 1, 0.5, 0);
-            var fill = new byte[22]; fill[1] = 0; fill[2] = 0; fill[3] = 255; fill[10] = 1;
+            var fill = new byte[22]; fill[10] = 1;
             var text = new byte[8].Concat(Encoding.Unicode.GetBytes("Hello vsd\0")).ToArray();
             var field = new byte[0];
-            if (version < 11)
+            if (version >= 11) fill[3] = 255;
+            else
             {
-                fill[0] = 4; fill[3] = 0;
+                fill[0] = 4;
                 text = new byte[8].Concat(Encoding.ASCII.GetBytes("Hello vsd \x1e\0")).ToArray();
                 var value = new byte[16];
                 BitConverter.GetBytes(2.5).CopyTo(value, 8);
