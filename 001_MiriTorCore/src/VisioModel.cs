@@ -399,11 +399,11 @@ namespace MiriTor.Core
             // Background chains must not loop either.
             foreach (var p in Pages)
             {
-                // Each page is walked on its own, so in a loop the first page reached loses its
-                // BackPage and the rest then end at it.
+                // Each page is walked on its own, and the link that closes a loop is cut, so a page
+                // that only leads into a loop keeps its background.
                 var seen = new HashSet<Page> { p };
-                for (var b = p.BackPage; b != null; b = b.BackPage)
-                    if (!seen.Add(b)) { p.BackPage = null; Warn("background page loop at page " + p.Name); break; }
+                for (var b = p; b.BackPage != null; b = b.BackPage)
+                    if (!seen.Add(b.BackPage)) { b.BackPage = null; Warn("background page loop at page " + b.Name); break; }
             }
         }
 

@@ -111,18 +111,24 @@ namespace MiriTor.Tests
         [InlineData("text", "not a Visio drawing")]
         [InlineData("visio5", "Visio 5")]
         [InlineData("zip", "damaged")]
+        [InlineData("locked", "could not be read")]
         public void Open_refuses_what_is_not_a_readable_drawing(string kind, string message)
         {
             var file = Path.Combine(TempDir(), "bad.vsd");
+            FileStream held = null;
             switch (kind)
             {
                 case "empty": File.WriteAllBytes(file, new byte[0]); break;
                 case "text": File.WriteAllText(file, "just some words"); break;
                 case "visio5": Vsd(file, 5); break;
                 case "zip": File.WriteAllBytes(file, new byte[] { 0x50, 0x4B, 3, 4, 1, 2, 3, 4, 5, 6, 7, 8, 9 }); break;
+                case "locked": Vsd(file); held = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.None); break;
             }
-            var e = Assert.Throws<VisioFormatException>(() => VisioReader.Open(file));
-            Assert.Contains(message, e.Message);
+            using (held)
+            {
+                var e = Assert.Throws<VisioFormatException>(() => VisioReader.Open(file));
+                Assert.Contains(message, e.Message);
+            }
         }
     }
 }

@@ -36,7 +36,11 @@ namespace MiriTor.Core.Formats
 
             var sw = Stopwatch.StartNew();
             // The timing includes both reading the bytes and parsing them.
-            VisioDocument doc = Open(File.ReadAllBytes(path), path);
+            byte[] data;
+            // A locked or unreadable file reaches callers as the common exception too.
+            try { data = File.ReadAllBytes(path); }
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException) { throw new VisioFormatException("The file could not be read: " + ex.Message, ex); }
+            VisioDocument doc = Open(data, path);
             Log.I("open", string.Format("{0}: {1}, {2} page(s), {3} master(s), {4} KB, {5} ms",
                 Path.GetFileName(path), doc.Format, doc.Pages.Count, doc.Masters.Count, fi.Length / 1024, sw.ElapsedMilliseconds));
             return doc;

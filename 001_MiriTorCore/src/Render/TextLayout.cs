@@ -211,13 +211,15 @@ namespace MiriTor.Core.Render
                         string tok = t.Substring(i, j - i).Replace('\t', ' ');
                         i = j;
                         float w = Measure(tok, fmt);
-                        // A whitespace-only token never starts a new line; it stays as overhang,
-                        // which TrimWidth later removes from alignment.
-                        if (a.x + w > wrap + 0.01f && a.line.Pieces.Count > 0 && tok.Trim().Length > 0) NewLine(ref a);
+                        // Only the word has to fit: its trailing spaces, like a whitespace-only
+                        // token, never start a new line; they stay as overhang, which TrimWidth
+                        // later removes from alignment.
+                        float word = Measure(tok.TrimEnd(' '), fmt);
+                        if (a.x + word > wrap + 0.01f && a.line.Pieces.Count > 0 && tok.Trim().Length > 0) NewLine(ref a);
                         // Only a token wider than the whole wrap width is split, character by
                         // character, at the widest prefix that still fits the remaining width. A
                         // single character with spaces is never split.
-                        if (w > wrap && tok.Trim().Length > 1)
+                        if (word > wrap && tok.Trim().Length > 1)
                         {
                             // break an over-long token inside
                             var acc = new System.Text.StringBuilder();
@@ -324,13 +326,18 @@ namespace MiriTor.Core.Render
                 foreach (var pc in ln.Pieces)
                 {
                     if (pc.Text.Trim().Length == 0) continue;
-                    Font ff = FontFor(pc.Fmt, 1f);
-                    FontFamily fam = ff.FontFamily;
-                    // The draw origin is the cell top, so the ascent is subtracted from the
-                    // baseline to put the glyph on it.
-                    float asc = ff.Size * fam.GetCellAscent(ff.Style) / fam.GetEmHeight(ff.Style);
-                    using (var br = new SolidBrush(pc.Fmt.Color))
-                        g.DrawString(pc.Text, ff, br, new PointF(pc.X, pc.Baseline - asc + dy), Typo);
+                    // The font is used under the lock, so another thread's FontFor cannot flush
+                    // the cache and dispose it while it draws.
+                    lock (Sync)
+                    {
+                        Font ff = FontFor(pc.Fmt, 1f);
+                        FontFamily fam = ff.FontFamily;
+                        // The draw origin is the cell top, so the ascent is subtracted from the
+                        // baseline to put the glyph on it.
+                        float asc = ff.Size * fam.GetCellAscent(ff.Style) / fam.GetEmHeight(ff.Style);
+                        using (var br = new SolidBrush(pc.Fmt.Color))
+                            g.DrawString(pc.Text, ff, br, new PointF(pc.X, pc.Baseline - asc + dy), Typo);
+                    }
                 }
         }
         public RectangleF Bounds(float dy)
