@@ -111,6 +111,11 @@ namespace MiriTor.Tests
                 Assert.Contains("25,4 × 25,4 mm".Replace(",", System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator), texts);
                 Assert.Contains("window.vsdx", texts);
                 Assert.Contains("1 + 1", texts);
+                // Selecting another shape builds the rows anew and disposes every earlier one.
+                var before = All(info).OfType<Label>().ToList();
+                Canvas(f).Select(Canvas(f).Page.Shapes[1]);
+                Assert.Contains("other", Texts(info));
+                Assert.All(before, l => Assert.True(l.IsDisposed, l.Text));
             });
         }
 

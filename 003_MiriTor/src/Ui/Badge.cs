@@ -18,6 +18,7 @@ namespace MiriTor.Ui
             Font = Theme.FontSmallBold; Height = Theme.S(24);
             Margin = new Padding(0, Theme.S(4), Theme.S(6), 0);
             Theme.Changed += Invalidate;
+            Disposed += delegate { Theme.Changed -= Invalidate; };
         }
         /// <summary>
         /// Assigning Tone, Icon or Text directly does not resize the badge. Set is the path that

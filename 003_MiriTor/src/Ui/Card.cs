@@ -50,6 +50,7 @@ namespace MiriTor.Ui
             // Restyle is hooked for later theme changes and also called once now, because no
             // Changed event has fired yet.
             Theme.Changed += Restyle;
+            Disposed += delegate { Theme.Changed -= Restyle; };
             Restyle();
         }
 

@@ -29,6 +29,7 @@ namespace MiriTor.Ui
             Margin = new Padding(3, 3, 3, 3);
             Height = Theme.S(30);
             Theme.Changed += Invalidate;
+            Disposed += delegate { Theme.Changed -= Invalidate; };
             Fit();
         }
 

@@ -33,6 +33,7 @@ namespace MiriTor.Ui
             // Runs after Font is assigned, because Fit measures the words with the current Font.
             Fit();
             Theme.Changed += Invalidate;
+            Disposed += delegate { Theme.Changed -= Invalidate; };
         }
 
         public string Icon { get { return _icon; } set { _icon = value; Invalidate(); } }

@@ -43,6 +43,7 @@ namespace MiriTor.Ui
             // The timer is stopped first so it hides the strip once instead of firing repeatedly.
             _auto.Tick += delegate { _auto.Stop(); Visible = false; };
             Theme.Changed += Restyle;
+            Disposed += delegate { Theme.Changed -= Restyle; };
         }
 
         /// <summary>Sets the tooltip shown on the close button.</summary>

@@ -80,8 +80,9 @@ partial class InfoPanel : Panel
     public void Rebuild()
     {
         _table.SuspendLayout();
-        // Clear only detaches the controls, so they are disposed first to free their handles.
-        foreach (Control c in _table.Controls) c.Dispose();
+        // Clear only detaches the controls, so they are disposed first to free their handles. A
+        // disposed control leaves the collection, so the loop walks a copy.
+        foreach (Control c in _table.Controls.Cast<Control>().ToList()) c.Dispose();
         _table.Controls.Clear();
         _table.RowStyles.Clear();
         _table.RowCount = 0;
@@ -355,6 +356,7 @@ class PageCanvas : Control
         _zoom = Clamp((Width - 2 * margin) / (_page.Width * 96.0 * Theme.Scale));
         _ox = (Width - _page.Width * Ppi) / 2;  // x still centered...
         _oy = margin;                            // ...y starts near the top so you read downward / y 从顶开始便于从上往下读。
+        _fitted = false;                         // a later resize keeps this zoom instead of fitting the page
         Changed();
     }
 

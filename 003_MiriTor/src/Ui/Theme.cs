@@ -200,6 +200,8 @@ namespace MiriTor.Ui
                 // Focus is set on Shown because focusing before the form is visible has no effect.
                 f.Shown += delegate { box.Focus(); box.SelectAll(); };
                 DialogResult r = f.ShowDialog(owner);
+                // The text box's own font is not released with the form.
+                box.Font.Dispose();
                 // Returns null only on cancel or Escape. OK returns the trimmed text, which may be
                 // empty.
                 return r == DialogResult.OK ? box.Text.Trim() : null;

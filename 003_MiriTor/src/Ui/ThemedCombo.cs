@@ -27,6 +27,7 @@ namespace MiriTor.Ui
             Font = Theme.Font;
             Margin = new Padding(3, 4, 3, 3);
             Theme.Changed += Restyle;
+            Disposed += delegate { Theme.Changed -= Restyle; };
             Restyle();
         }
 

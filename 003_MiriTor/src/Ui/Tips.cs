@@ -87,6 +87,8 @@ namespace MiriTor.Ui
         /// <summary>Attach a rounded tooltip: a short line and a longer explanation.</summary>
         public static void Set(Control c, string title, string text = null)
         {
+            // A disposed control leaves the map, so it can be collected.
+            if (!Map.ContainsKey(c)) c.Disposed += (s, e) => Map.Remove(c);
             Map[c] = System.Tuple.Create(title, text);
             // The native tooltip needs some non-empty text to pop up at all; the real content
             // comes from Map in Draw.
