@@ -214,7 +214,7 @@ namespace MiriTor.Core.Render
                         // Only the word has to fit: its trailing spaces, like a whitespace-only
                         // token, never start a new line; they stay as overhang, which TrimWidth
                         // later removes from alignment.
-                        float word = Measure(tok.TrimEnd(' '), fmt);
+                        float word = tok.EndsWith(" ") ? Measure(tok.TrimEnd(' '), fmt) : w;
                         if (a.x + word > wrap + 0.01f && a.line.Pieces.Count > 0 && tok.Trim().Length > 0) NewLine(ref a);
                         // Only a token wider than the whole wrap width is split, character by
                         // character, at the widest prefix that still fits the remaining width. A
