@@ -1,286 +1,324 @@
 using System;
-using System.Collections.Generic;
-using System.Diagnostics;
 using System.Drawing;
-using System.Drawing.Drawing2D;
+using System.Drawing.Text;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
+using MiriTor.Core;
 
-namespace MiriTor.Ui
+namespace MiriTor.Ui;
+
+/// <summary>
+/// Visual tokens for the review window: the light and dark palettes, the
+/// brand fonts and the native chrome. Colours with an alpha component are
+/// blended with Over() where an opaque colour is needed.
+/// </summary>
+internal static class Theme
 {
-    internal static class ScanBeam
-    {
-        /// <summary>
-        /// About 30 frames per second. One timer drives every subscribed control, so all beams and
-        /// spinners repaint together.
-        /// </summary>
-        private static readonly Timer T = new Timer { Interval = 33 };
-        private static readonly HashSet<Control> Subs = new HashSet<Control>();
-        /// <summary>
-        /// A single clock shared by every caller keeps every beam and spinner in the same phase,
-        /// however many are on screen.
-        /// </summary>
-        private static readonly Stopwatch Clock = Stopwatch.StartNew();
-        private const double SweepSec = 1.4;
+    public static bool Dark { get; private set; } = true;
 
-        static ScanBeam()
+    /// <summary>AutoScaleFactor at the current DPI (1 at 96). Pixel metrics
+    /// are laid out at 96 DPI and scaled with S().</summary>
+    public static float Scale { get; set; } = 1f;
+
+    public static Color Bg, Surface, SurfaceRaised, SurfaceHover, Sunk;
+    public static Color Border, BorderStrong;
+    public static Color Text, TextMuted, TextFaint;
+    public static Color Accent, AccentStrong, AccentInk, AccentWash;
+    public static Color Blocking, BlockingBg, BlockingBorder;
+    public static Color Review, ReviewBg, ReviewBorder;
+    public static Color Ok, OkBg, OkBorder;
+    public static Color InfoBg;
+
+    public const int Radius = 4; // --radius      (cards, secondary)
+    public const int RadiusSm = 3; // --radius-sm   (badges, small controls)
+
+    /// <summary>Manrope when the embedded face registered; Segoe UI otherwise.</summary>
+    public static Font Font, FontBold, FontSmall, FontSmallBold, FontTitle, FontFigure;
+    public static readonly Font FontMono;
+    private static readonly PrivateFontCollection Fonts = new();
+
+    /// <summary>Registers the embedded typefaces. Must run once before the
+    /// window paints.</summary>
+    public static void InitFonts()
+    {
+        var asm = typeof(Theme).Assembly;
+        try
         {
-            T.Tick += (s, e) =>
+            foreach (var res in asm.GetManifestResourceNames())
             {
-                // Iterates over a copy because disposed controls are removed from the set inside
-                // the loop.
-                foreach (Control c in new List<Control>(Subs))
+                // Only resources whose names start with "font." are loaded as typefaces; others,
+                // such as the logo images, are skipped.
+                if (!res.StartsWith("font."))
+                    continue;
+                byte[] data;
+                using (var s = asm.GetManifestResourceStream(res))
                 {
-                    if (c.IsDisposed) Subs.Remove(c); else c.Invalidate();
+                    data = new byte[s.Length];
+                    s.Read(data, 0, data.Length);
                 }
-                // The timer stops once nothing is left to animate. Subscribe restarts it.
-                if (Subs.Count == 0) T.Stop();
-            };
-        }
 
-        public static double Seconds { get { return Clock.Elapsed.TotalSeconds; } }
-
-        public static void Subscribe(Control c) { Subs.Add(c); if (!T.Enabled) T.Start(); }
-        public static void Unsubscribe(Control c) { Subs.Remove(c); if (Subs.Count == 0) T.Stop(); }
-
-        /// <summary>A soft triangle-wave gradient band sweeping a page top to bottom.</summary>
-        public static void Draw(Graphics g, RectangleF page)
-        {
-            // Phase runs 0 to 2 with one sweep every 1.4 s. Below 1 the beam travels down, and
-            // above 1 it mirrors back up, so t is always between 0 and 1.
-            double phase = (Seconds / SweepSec) % 2.0;
-            bool down = phase <= 1.0;
-            float t = (float)(down ? phase : 2.0 - phase);
-            // Smoothstep, for example t = 0.25 gives 0.15625 and t = 0.5 stays 0.5.
-            t = t * t * (3f - 2f * t); // ease in/out: slower near the page edges
-            float y = page.Top + t * page.Height;
-            // Saving the state lets the clip and smoothing mode below leave the caller's Graphics
-            // as it was.
-            GraphicsState st = g.Save();
-            g.SetClip(page);
-            g.SmoothingMode = SmoothingMode.AntiAlias;
-            // The band is 30% of the page height, held between the scaled 16 and 48. For example,
-            // a 100-high page gets 30 when the scale is 1.
-            float bandH = Math.Max(Theme.S(16), Math.Min(Theme.S(48), page.Height * 0.30f));
-            // The band always trails the line. It sits above y while moving down and below y while
-            // moving up.
-            RectangleF band = down ? new RectangleF(page.X, y - bandH, page.Width, bandH) : new RectangleF(page.X, y, page.Width, bandH);
-            // Skips a band too thin to give the gradient brush a usable rectangle.
-            if (band.Height > 1)
-            {
-                // The brush rectangle is one pixel taller at each end than the filled area. This
-                // keeps the gradient's first and last rows from wrapping to the opposite colour.
-                RectangleF b = new RectangleF(band.X, band.Y - 1, band.Width, band.Height + 2);
-                Color core = Color.FromArgb(Theme.Dark ? 70 : 55, Theme.Accent);
-                Color hi = Color.FromArgb(0, Theme.Accent);
-                // Opaque core next to the line, fading to transparent at the far edge, whichever
-                // way the beam is moving.
-                using (LinearGradientBrush lb = new LinearGradientBrush(b, down ? hi : core, down ? core : hi, 90f))
-                    g.FillRectangle(lb, band);
+                // The block is handed to AddMemoryFont and AddFontMemResourceEx and never freed,
+                // so the data stays readable for as long as the registered faces are used.
+                var p = Marshal.AllocCoTaskMem(data.Length);
+                Marshal.Copy(data, 0, p, data.Length);
+                Fonts.AddMemoryFont(p, data.Length);
+                uint n = 0;
+                // Private to this process.
+                AddFontMemResourceEx(p, (uint)data.Length, IntPtr.Zero, ref n);
             }
-            using (SolidBrush wash = new SolidBrush(Color.FromArgb(80, Theme.Accent)))
-                g.FillRectangle(wash, page.X, y - Theme.S(3), page.Width, Theme.S(6));
-            using (Pen line = new Pen(Color.FromArgb(245, Theme.Dark ? Theme.AccentStrong : Theme.Accent), Math.Max(2f, Theme.S(2))))
-                g.DrawLine(line, page.X, y, page.Right, y);
-            g.Restore(st);
+
+            FontFamily fam = null, display = null; // "Space Grotesk" is the
+            // display face for titles and figures
+            foreach (var f in Fonts.Families)
+                if (f.Name == "Manrope")
+                    fam = f;
+                else if (f.Name == "Space Grotesk")
+                    display = f;
+            Log.D("ui",
+                "fonts: " + string.Join(", ",
+                    Fonts.Families.Select(f => f.Name)) + " from " +
+                string.Join(", ", asm.GetManifestResourceNames()));
+            // Both families must be present before anything is replaced, so the UI never mixes
+            // Manrope body text with Segoe UI titles or the other way round.
+            if (fam == null || display == null)
+                return;
+            Font = new Font(fam, 9.75f);
+            FontBold = new Font(fam, 9.75f, FontStyle.Bold);
+            FontSmall = new Font(fam, 8.5f);
+            FontSmallBold = new Font(fam, 8.5f, FontStyle.Bold);
+            FontTitle = new Font(display, 11.5f, FontStyle.Bold);
+            FontFigure = new Font(display, 19f, FontStyle.Bold);
+        }
+        catch (Exception e)
+        {
+            Log.W("ui", "brand fonts: " + e.Message);
         }
 
-        /// <summary>Calm rotating arc for small "working" states.</summary>
-        public static void Spinner(Graphics g, RectangleF box, Color color)
+        // Font and FontTitle are never null here: the static constructor has already assigned the
+        // Segoe UI fallbacks, so this line still names a face when registration threw or a family
+        // was missing.
+        Log.D("ui", "UI font " + Font.Name + " / " + FontTitle.Name);
+    }
+
+    /// <summary>The brand lockup for the current theme, or null if absent.</summary>
+    public static Image Logo(bool dark)
+    {
+        try
         {
-            g.SmoothingMode = SmoothingMode.AntiAlias;
-            // One full turn every 1.1 s, drawn as a 100° arc over a faint full ring.
-            float start = (float)((Seconds * 360.0 / 1.1) % 360.0);
-            using (Pen ring = new Pen(Color.FromArgb(50, color), 2f)) g.DrawEllipse(ring, box);
-            using (Pen arc = new Pen(color, 2f) { StartCap = LineCap.Round, EndCap = LineCap.Round })
-                g.DrawArc(arc, box, start, 100f);
+            using var s = typeof(Theme).Assembly.GetManifestResourceStream(
+                dark ? "img.logo-dark.png" : "img.logo-light.png");
+            // A missing resource gives a null stream, and so a null logo rather than an exception.
+            return s != null ? new Bitmap(s) : null;
+        }
+        catch
+        {
+            return null;
         }
     }
 
-    /// <summary>Menu colors that follow the app theme (the renderer reads Theme at draw
-    /// time, so menus opened later pick up the current tones, including in Dark).</summary>
-    internal class ThemedMenuRenderer : ToolStripProfessionalRenderer
+    static Theme()
     {
-        public ThemedMenuRenderer() : base(new Colors()) { RoundedEdges = false; }
+        // Manrope replaces these in InitFonts.
+        Font = new Font("Segoe UI", 9.75f);
+        FontBold = new Font("Segoe UI", 9.75f, FontStyle.Bold);
+        FontSmall = new Font("Segoe UI", 8.5f);
+        FontSmallBold = new Font("Segoe UI", 8.5f, FontStyle.Bold);
+        FontTitle = new Font("Segoe UI", 11.5f, FontStyle.Bold);
+        FontFigure = new Font("Segoe UI", 19f, FontStyle.Bold);
+        // Cascadia Mono when installed, Consolas otherwise.
+        FontMono = new Font(FontExists("Cascadia Mono")
+            ? "Cascadia Mono"
+            : "Consolas", 9f);
+        // The dark palette is applied before anything reads the colours, so every field is set
+        // even if Set is never called. Dark already starts as true, so Set(true) does nothing
+        // until the theme changes.
+        Apply(true);
+    }
 
-        protected override void OnRenderItemText(ToolStripItemTextRenderEventArgs e)
+    public static event Action Changed;
+
+    /// <summary>Logical px → device px at the current DPI.</summary>
+    public static int S(int v) => (int)Math.Round(v * Scale);
+
+    /// <summary>Reads the screen DPI before any window is created, so
+    /// metrics can be scaled with S.</summary>
+    public static void InitScale()
+    {
+        try
         {
-            e.TextColor = e.Item.Enabled ? Theme.Text : Theme.TextFaint;
-            base.OnRenderItemText(e);
+            using var g = Graphics.FromHwnd(IntPtr.Zero);
+            // The scale is never below 1, so a screen under 96 DPI keeps the 96-DPI metrics. At
+            // 144 DPI Scale is 1.5 and S(10) gives 15.
+            Scale = Math.Max(1f, g.DpiX / 96f);
         }
-
-        protected override void OnRenderArrow(ToolStripArrowRenderEventArgs e)
+        catch
         {
-            e.ArrowColor = Theme.TextMuted;
-            base.OnRenderArrow(e);
-        }
-
-        private sealed class Colors : ProfessionalColorTable
-        {
-            /// <summary>
-            /// Tones are read on every access, so a theme switch reaches menus without replacing
-            /// the renderer.
-            /// </summary>
-            private Color S { get { return Theme.Over(Theme.SurfaceRaised, Theme.Surface); } }
-            private Color H { get { return Theme.Over(Theme.SurfaceHover, Theme.Surface); } }
-            public override Color ToolStripDropDownBackground { get { return S; } }
-            public override Color ImageMarginGradientBegin { get { return S; } }
-            public override Color ImageMarginGradientMiddle { get { return S; } }
-            public override Color ImageMarginGradientEnd { get { return S; } }
-            public override Color MenuBorder { get { return Theme.Over(Theme.BorderStrong, Theme.Surface); } }
-            public override Color MenuItemBorder { get { return H; } }
-            public override Color MenuItemSelected { get { return H; } }
-            public override Color MenuItemSelectedGradientBegin { get { return H; } }
-            public override Color MenuItemSelectedGradientEnd { get { return H; } }
-            public override Color SeparatorDark { get { return Theme.Over(Theme.Border, Theme.Surface); } }
-            public override Color SeparatorLight { get { return Theme.Over(Theme.Border, Theme.Surface); } }
+            Scale = 1f;
         }
     }
 
-    internal static class Dialogs
+    public static void Set(bool dark)
     {
-        // Themed replacements for InputBox and MessageBox that match the app's light/dark
-        // theme and icon buttons.
+        // A call with the current theme returns early, so Changed fires only on a real switch.
+        if (dark == Dark)
+            return;
+        // The palette is replaced first so that Changed handlers read the new colours.
+        Apply(dark);
+        Changed?.Invoke();
+    }
 
-        private static Form Shell(string title)
+    private static void Apply(bool dark)
+    {
+        Dark = dark;
+        if (dark)
         {
-            Form f = new Form
-            {
-                Text = title,
-                FormBorderStyle = FormBorderStyle.FixedDialog, StartPosition = FormStartPosition.CenterParent,
-                MinimizeBox = false, MaximizeBox = false, ShowInTaskbar = false, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink,
-                Font = Theme.Font, Padding = new Padding(18, 16, 18, 14), BackColor = Theme.Surface, ForeColor = Theme.Text
-            };
-            f.HandleCreated += delegate { Theme.TitleBar(f); };
-            return f;
+            // :root.theme-dark — Cantilever Ink (live brand tokens)
+            Bg = Hex("0d0f0f");
+            Surface = Hex("151818");
+            SurfaceRaised = Hex("1c2020");
+            SurfaceHover = Hex("242929");
+            Sunk = Hex("101313");
+            Border = Hex("ffffff21");
+            BorderStrong = Hex("ffffff3a");
+
+            Text = Hex("f4f0e8");
+            TextMuted = Hex("a8aaa5");
+            TextFaint = Hex("8b8e89");
+
+            Accent = Hex("fdae45");
+            AccentStrong = Hex("ffbd59");
+            AccentInk = Hex("191c1e");
+            AccentWash = Hex("fdae4524");
+
+            Blocking = Hex("ff665f");
+            BlockingBg = Hex("2b1615");
+            BlockingBorder = Hex("5c2523");
+            // Note: in dark mode the warning token resolves to the accent
+            // (art-direction alignment), keeping the palette to one amber.
+            Review = Hex("fdae45");
+            ReviewBg = Hex("2a2113");
+            ReviewBorder = Hex("5e4619");
+            Ok = Hex("f4f0e8"); // neutral — green retired
+            OkBg = Hex("1c2020");
+            OkBorder = Hex("ffffff3a");
+            InfoBg = Hex("1c2020");
         }
-
-        private static FlowLayoutPanel Buttons(Form f, IconButton ok, IconButton cancel)
+        else
         {
-            FlowLayoutPanel p = new FlowLayoutPanel
-            {
-                FlowDirection = FlowDirection.RightToLeft, AutoSize = true, Dock = DockStyle.Fill,
-                Margin = new Padding(0, 14, 0, 0), BackColor = Theme.Surface
-            };
-            // RightToLeft flow: first added sits rightmost, so OK goes first to land on the right.
-            p.Controls.Add(ok);
-            if (cancel != null) p.Controls.Add(cancel);
-            ok.Click += delegate { f.DialogResult = DialogResult.OK; f.Close(); };
-            if (cancel != null) cancel.Click += delegate { f.DialogResult = DialogResult.Cancel; f.Close(); };
-            // KeyPreview lets the form see Escape even while the text box or a button has focus.
-            // Escape yields Cancel even when no cancel button exists.
-            f.KeyPreview = true;
-            f.KeyDown += delegate(object s, KeyEventArgs e)
-            {
-                if (e.KeyCode == Keys.Escape) { f.DialogResult = DialogResult.Cancel; f.Close(); }
-            };
-            return p;
-        }
+            // :root.theme-light
+            Bg = Hex("f3f4f6");
+            Surface = Hex("ffffff");
+            SurfaceRaised = Hex("f7f8f9");
+            SurfaceHover = Hex("eceef1");
+            Sunk = Hex("f3f4f6");
+            Border = Hex("e5e7eb");
+            BorderStrong = Hex("c9ced4");
 
-        public static string Ask(IWin32Window owner, string title, string prompt, string initial,
-                                 string okWords, string okIcon, string cancelWords)
-        {
-            using (Form f = Shell(title))
-            {
-                TableLayoutPanel col = new TableLayoutPanel { AutoSize = true, ColumnCount = 1, Dock = DockStyle.Fill, BackColor = Theme.Surface };
-                Label lbl = new Label { Text = prompt, AutoSize = true, Margin = new Padding(0, 0, 0, 8), ForeColor = Theme.TextMuted, MaximumSize = new Size(420, 0) };
-                TextBox box = new TextBox { Width = 420, Text = initial ?? "", BorderStyle = BorderStyle.FixedSingle,
-                    Font = new Font(Theme.Font.FontFamily, 10.5f), BackColor = Theme.Over(Theme.SurfaceRaised, Theme.Surface), ForeColor = Theme.Text };
-                IconButton ok = new IconButton(okIcon, okWords) { Primary = true };
-                IconButton cancel = new IconButton("x", cancelWords);
-                col.Controls.Add(lbl);
-                col.Controls.Add(box);
-                col.Controls.Add(Buttons(f, ok, cancel));
-                f.Controls.Add(col);
-                box.KeyDown += delegate(object s, KeyEventArgs e)
-                {
-                    // Suppressing the key press stops the single-line text box from beeping on
-                    // Enter.
-                    if (e.KeyCode == Keys.Return) { e.SuppressKeyPress = true; ok.PerformClick(); }
-                };
-                // Focus is set on Shown because focusing before the form is visible has no effect.
-                f.Shown += delegate { box.Focus(); box.SelectAll(); };
-                DialogResult r = f.ShowDialog(owner);
-                // The text box's own font is not released with the form.
-                box.Font.Dispose();
-                // Returns null only on cancel or Escape. OK returns the trimmed text, which may be
-                // empty.
-                return r == DialogResult.OK ? box.Text.Trim() : null;
-            }
-        }
+            Text = Hex("191c1e");
+            TextMuted = Hex("444748");
+            TextFaint = Hex("6b7280");
 
-        public static void Info(IWin32Window owner, string title, string text, string okWords)
-        {
-            using (Form f = Shell(title))
-            {
-                TableLayoutPanel col = new TableLayoutPanel { AutoSize = true, ColumnCount = 1, Dock = DockStyle.Fill, BackColor = Theme.Surface };
-                col.Controls.Add(new Label { Text = text, AutoSize = true, MaximumSize = new Size(440, 0), ForeColor = Theme.Text, Margin = new Padding(0, 2, 0, 4) });
-                IconButton ok = new IconButton("check", okWords) { Primary = true };
-                col.Controls.Add(Buttons(f, ok, null));
-                f.Controls.Add(col);
-                f.Shown += delegate { ok.Focus(); };
-                f.ShowDialog(owner);
-            }
-        }
+            Accent = Hex("fdae45");
+            AccentStrong = Hex("f39a24");
+            AccentInk = Hex("191c1e");
+            AccentWash = Hex("fdae4533");
 
-        public static bool Confirm(IWin32Window owner, string title, string text, string yesWords, string yesIcon, string noWords)
-        {
-            using (Form f = Shell(title))
-            {
-                TableLayoutPanel col = new TableLayoutPanel { AutoSize = true, ColumnCount = 1, Dock = DockStyle.Fill, BackColor = Theme.Surface };
-                col.Controls.Add(new Label { Text = text, AutoSize = true, MaximumSize = new Size(420, 0), ForeColor = Theme.Text, Margin = new Padding(0, 2, 0, 4) });
-                IconButton yes = new IconButton(yesIcon, yesWords) { Primary = true };
-                IconButton no = new IconButton("x", noWords);
-                col.Controls.Add(Buttons(f, yes, no));
-                f.Controls.Add(col);
-                // Focus starts on the negative button, so a stray Enter does not confirm.
-                f.Shown += delegate { no.Focus(); };
-                // Escape, the close box and the negative button all yield false.
-                return f.ShowDialog(owner) == DialogResult.OK;
-            }
+            Blocking = Hex("c23a35");
+            BlockingBg = Hex("fdeceb");
+            BlockingBorder = Hex("f2b8b5");
+            Review = Hex("8a5a00");
+            ReviewBg = Hex("fff4e0");
+            ReviewBorder = Hex("fdae45");
+            Ok = Hex("191c1e");
+            OkBg = Hex("f3f4f6");
+            OkBorder = Hex("c9ced4");
+            InfoBg = Hex("f3f4f6");
         }
     }
 
-    /// <summary>Themed, non-modal preview window showing a rendered image. Escape or a
-    /// click closes it; the mouse wheel zooms.</summary>
-    internal class PreviewForm : Form
+    private static Color Hex(string h)
     {
-        private readonly Image _img;
-        private float _zoom;
+        int r = Convert.ToInt32(h.Substring(0, 2), 16),
+            g = Convert.ToInt32(h.Substring(2, 2), 16),
+            b = Convert.ToInt32(h.Substring(4, 2), 16);
+        // The hex string is RRGGBB or RRGGBBAA, with the alpha last. "ffffff21" gives white with
+        // alpha 0x21 (33); six digits give an opaque colour.
+        int a = h.Length >= 8 ? Convert.ToInt32(h.Substring(6, 2), 16) : 255;
+        return Color.FromArgb(a, r, g, b);
+    }
 
-        public PreviewForm(Image img, string title)
-        {
-            // The form never disposes the image, so the caller keeps ownership.
-            _img = img;
-            Text = title;
-            BackColor = Theme.Bg;
-            StartPosition = FormStartPosition.CenterParent;
-            Size = new Size(900, 1000);
-            KeyPreview = true;
-            DoubleBuffered = true;
-            KeyDown += delegate(object s, KeyEventArgs e) { if (e.KeyCode == Keys.Escape) Close(); };
-            MouseClick += delegate(object s, MouseEventArgs e) { if (e.Button == MouseButtons.Left) Close(); };
-            MouseWheel += delegate(object s, MouseEventArgs e)
-            {
-                // Each wheel notch adds or removes a quarter of the fit size. The zoom is clamped
-                // at 0, so the image never shrinks below fitting the window.
-                _zoom = Math.Max(0f, _zoom + (e.Delta > 0 ? 0.25f : -0.25f));
-                Invalidate();
-            };
-            HandleCreated += delegate { Theme.TitleBar(this); };
-            // Repaints on every resize, since the fit scale depends on the client size.
-            ResizeRedraw = true;
-        }
+    /// <summary>Alpha-over: translucent `top` painted over `under`, giving an
+    /// opaque colour.</summary>
+    public static Color Over(Color top, Color under)
+    {
+        // Each channel is blended and then truncated. AccentWash "fdae4524" over Surface "151818"
+        // in dark mode has a = 36/255 ≈ 0.141, so red = 253·0.141 + 21·0.859 ≈ 53.8, which becomes
+        // 53.
+        float a = top.A / 255f;
+        return Color.FromArgb(255,
+            (int)(top.R * a + under.R * (1 - a)),
+            (int)(top.G * a + under.G * (1 - a)),
+            (int)(top.B * a + under.B * (1 - a)));
+    }
 
-        protected override void OnPaint(PaintEventArgs e)
+    /// <summary>
+    /// Scales the existing alpha rather than replacing it. An opaque colour at alpha 0.5 gets alpha
+    /// 127, while a colour with alpha 0x3a gets 29.
+    /// </summary>
+    public static Color Faded(Color c, float alpha) =>
+        Color.FromArgb((int)(c.A * alpha), c);
+
+    private static bool FontExists(string name)
+    {
+        using var f = new Font(name, 9f);
+        // GDI+ substitutes a fallback family for an unknown name, so a returned name that differs
+        // from the requested one means the font is not installed.
+        return f.Name.Equals(name, StringComparison.OrdinalIgnoreCase);
+    }
+
+    // --- native chrome ---------------------------------------------------
+    [DllImport("dwmapi.dll")]
+    private static extern int DwmSetWindowAttribute(IntPtr hwnd, int attr, ref int value, int size);
+
+    [DllImport("uxtheme.dll", CharSet = CharSet.Unicode)]
+    private static extern int SetWindowTheme(IntPtr hwnd, string app, string idList);
+
+    [DllImport("gdi32.dll")]
+    private static extern IntPtr AddFontMemResourceEx(IntPtr data, uint len, IntPtr reserved, ref uint fonts);
+
+    /// <summary>Title bar follows the app theme (attribute 20, falling back
+    /// to 19 on older builds).</summary>
+    public static void TitleBar(Form f)
+    {
+        // Without a handle there is no native window to style, so callers must call again after
+        // the handle is created.
+        if (!f.IsHandleCreated)
+            return;
+        int on = Dark ? 1 : 0;
+        try
         {
-            Graphics g = e.Graphics;
-            g.Clear(Theme.Bg);
-            // Fits the image inside a 12-pixel margin on each side, then multiplies by 1 + zoom.
-            // For example, zoom 0.5 shows it at 1.5 times the fitted size.
-            float scale = Math.Min((float)(ClientSize.Width - 24) / _img.Width, (float)(ClientSize.Height - 24) / _img.Height) * (1f + _zoom);
-            int w = (int)(_img.Width * scale), h = (int)(_img.Height * scale);
-            g.InterpolationMode = InterpolationMode.HighQualityBicubic;
-            g.DrawImage(_img, (ClientSize.Width - w) / 2, (ClientSize.Height - h) / 2, w, h);
+            // A nonzero HRESULT from attribute 20 triggers a single retry with 19. Exceptions,
+            // such as a missing dwmapi entry point, are ignored and the title bar keeps the system
+            // style.
+            if (DwmSetWindowAttribute(f.Handle, 20, ref on, sizeof(int)) != 0)
+                DwmSetWindowAttribute(f.Handle, 19, ref on, sizeof(int));
         }
+        catch {}
+    }
+
+    /// <summary>Dark scrollbars on dark themes (explorer dark mode).</summary>
+    public static void Scrollbars(Control c)
+    {
+        if (!c.IsHandleCreated)
+            return;
+        try
+        {
+            // The idList argument is null, so only the application name changes. The light theme
+            // passes "Explorer", so switching back also restores light scrollbars.
+            SetWindowTheme(c.Handle, Dark ? "DarkMode_Explorer" : "Explorer", null);
+        }
+        catch {}
     }
 }
