@@ -192,6 +192,6 @@ namespace MiriTor.Core
     public sealed class StyleSheet : Sheet
     {
         public Sheet Parent(CellKind k) =>
-            k == CellKind.Fill ? FillStyle : k == CellKind.Line ? (Sheet)LineStyle : TextStyle;
+            k == CellKind.Fill ? FillStyle : k == CellKind.Line ? LineStyle : TextStyle;
     }
 }

@@ -264,7 +264,7 @@ namespace MiriTor.Core.Formats
                     case 30: BeginMaster(ptr.Index); break;
                     // Font-face and name streams are read only when the high format nibble is 4.
                     case 0xD7: if (ptr.Hi == 4) FontFace(ptr.Index, s, shift); visited.Remove(ptr.Offset); return;
-                    case 51: if (ptr.Hi == 4) Name2(ptr.Index, s, shift); visited.Remove(ptr.Offset); return;
+                    case 51: if (ptr.Hi == 4) Name(ptr.Index, s, shift); visited.Remove(ptr.Offset); return;
                     case 0xC9: NameIdx(s, shift); visited.Remove(ptr.Offset); return;
                 }
                 int hi = ptr.Hi;
@@ -342,10 +342,7 @@ namespace MiriTor.Core.Formats
                     // The first chunk of a stream takes the stream's pointer index as its ID when
                     // it has no ID or is a page or master record; a later chunk with an all-ones
                     // ID gets -1, which the ID-keyed handlers treat as absent.
-                    int effectiveId = (first && (id == 0xFFFFFFFFu || t == 0x15 || t == 30)) ? streamIndex : (int)(id == 0xFFFFFFFFu && !first ? 0xFFFFFFFFu : id);
-                    // This overrides the line above for the all-ones case, so an all-ones ID maps
-                    // only to the stream index or to -1.
-                    if (id == 0xFFFFFFFFu) effectiveId = first ? streamIndex : -1;
+                    int effectiveId = (first && (id == 0xFFFFFFFFu || t == 0x15 || t == 30)) ? streamIndex : (int)id;
                     Chunk(t, effectiveId, body, streamIndex);
                     first = false;
                     p += 19 + (int)len + trailer;
@@ -364,8 +361,7 @@ namespace MiriTor.Core.Formats
             {
                 var pg = new Page { ID = index, IsBackground = background, Name = null }; _page = pg;
                 _doc.Pages.Add(_page);
-                var pgRef = pg;
-                _container = NewContainer(list => pgRef.Shapes.AddRange(list));
+                _container = NewContainer(list => pg.Shapes.AddRange(list));
                 _master = null; _sheet = _page.PageSheet; _orderOwner = _container; _geom = null;
             }
 
@@ -373,8 +369,7 @@ namespace MiriTor.Core.Formats
             {
                 var m = new Master { ID = index, PageSheet = new Sheet() }; _master = m;
                 _doc.Masters[index] = m;
-                var mRef = m;
-                _container = NewContainer(list => mRef.Shapes.AddRange(list));
+                _container = NewContainer(list => m.Shapes.AddRange(list));
                 _page = null; _sheet = _master.PageSheet; _orderOwner = _container; _geom = null;
             }
 
@@ -411,7 +406,7 @@ namespace MiriTor.Core.Formats
                     case 70: // Shapes: a page's or master's shape container
                         // Cells that follow go to the page sheet, or to the master's sheet. With
                         // neither, they go to a throwaway sheet.
-                        _sheet = _page != null ? (Sheet)_page.PageSheet : (_master?.PageSheet ?? new Sheet());
+                        _sheet = _page != null ? _page.PageSheet : (_master?.PageSheet ?? new Sheet());
                         _orderOwner = _container; _geom = null;
                         break;
                     case 74: // StyleSheetProperties
@@ -424,14 +419,14 @@ namespace MiriTor.Core.Formats
                     case 71: case 72: case 77: case 78: // Group, Shape, Guide, Foreign
                     {
                         var shape = new Shape { ID = id, Type = type == 78 ? "Foreign" : type == 71 ? "Group" : type == 77 ? "Guide" : "Shape" };
-                        int ytop = 0;
+                        int parentId = 0;
                         if (b.Length >= 54)
                         {
                             shape.MasterId = Id(U32(b, 18)); shape.MasterShapeId = Id(U32(b, 26));
                             shape.LineStyleId = Id(U32(b, 34)); shape.FillStyleId = Id(U32(b, 42)); shape.TextStyleId = Id(U32(b, 50));
                             // Bytes 10-13 hold the parent ID; a value of 0 or -1 means the shape
                             // is top level.
-                            ytop = Id(U32(b, 10));
+                            parentId = Id(U32(b, 10));
                         }
                         // A shape that arrives with no page or master still gets a container, but
                         // with no store, so it never reaches the document.
@@ -439,7 +434,7 @@ namespace MiriTor.Core.Formats
                         _container.Shapes.Add(shape);
                         // Every shape needs an ID for the child links in a later ShapeList.
                         if (id >= 0 && !_container.ById.ContainsKey(id)) _container.ById[id] = shape;
-                        if (ytop > 0) _container.Parent[id] = ytop;
+                        if (parentId > 0) _container.Parent[id] = parentId;
                         _sheet = shape; _orderOwner = shape; _geom = null;
                         break;
                     }
@@ -694,11 +689,11 @@ namespace MiriTor.Core.Formats
             // with the charset of the first character run's font.
             static bool LooksUtf16(byte[] b, int from)
             {
-                int bytesTotal = 0, sample = 0;
-                for (int p = from + 1; p < b.Length && sample < 40; p += 2, sample++) if (b[p] == 0) bytesTotal++;
+                int zeros = 0, sample = 0;
+                for (int p = from + 1; p < b.Length && sample < 40; p += 2, sample++) if (b[p] == 0) zeros++;
                 // More than 70% zero high bytes over up to 40 characters counts as UTF-16. Three
                 // characters or fewer never count.
-                return sample > 2 && bytesTotal > sample * 0.7;
+                return sample > 2 && zeros > sample * 0.7;
             }
 
             void Text(byte[] b)
@@ -873,7 +868,7 @@ namespace MiriTor.Core.Formats
                 if (!string.IsNullOrWhiteSpace(name)) _doc.Fonts[index] = name.Trim();
             }
 
-            void Name2(int index, byte[] s, int shift)
+            void Name(int index, byte[] s, int shift)
             {
                 string name = Utf16(s, shift + 4);
                 if (!string.IsNullOrEmpty(name)) _names[index] = name;
