@@ -64,12 +64,12 @@ namespace MiriTor.Core.Render
                                 var ctrls = new List<Pt> { p.Current, new Pt(x, y) };
                                 var knots = new List<double> { r.Num("B"), r.Num("A") };
                                 int deg = Math.Max(1, Math.Min(9, (int)Math.Round(r.Num("D", 3))));
-                                double epp2 = r.Num("C"); int k = i + 1;
+                                double lastKnot = r.Num("C"); int k = i + 1;
                                 // Consumes the SplineKnot rows that follow and moves i past them,
                                 // so the case for a lone SplineKnot below only handles stray
                                 // knots.
                                 while (k < rows.Count && rows[k].T == "SplineKnot") { ctrls.Add(new Pt(rows[k].Num("X"), rows[k].Num("Y"))); knots.Add(rows[k].Num("A")); k++; }
-                                i = k - 1; knots.Add(epp2);
+                                i = k - 1; knots.Add(lastKnot);
                                 // Every weight is 1, so the spline is non-rational.
                                 var wts = new List<double>(); foreach (var _ in ctrls) wts.Add(1.0);
                                 Spline(p, ctrls, knots, wts, deg); break;
@@ -182,10 +182,10 @@ namespace MiriTor.Core.Render
             {
                 // A flag of 0 means the coordinates are relative to width or height; x and y are
                 // flagged separately.
-                bool rel = args[0] == 0;
-                bool yrelSet = args[1] == 0;
+                bool xRel = args[0] == 0;
+                bool yRel = args[1] == 0;
                 for (int k = 2; k + 1 < args.Count; k += 2)
-                    p.LineTo(new Pt(rel ? args[k] * w : args[k], yrelSet ? args[k + 1] * h : args[k + 1]));
+                    p.LineTo(new Pt(xRel ? args[k] * w : args[k], yRel ? args[k + 1] * h : args[k + 1]));
             }
             p.LineTo(new Pt(r.Num("X"), r.Num("Y")));
         }
@@ -201,7 +201,7 @@ namespace MiriTor.Core.Render
             if (args == null || args.Count < 4) { p.LineTo(end); return; }
             double lastKnot = args[0];
             int degree = Math.Max(1, Math.Min(9, (int)Math.Round(args[1])));
-            bool rel = args[2] == 0, yrelSet = args[3] == 0;
+            bool xRel = args[2] == 0, yRel = args[3] == 0;
 
             var ctrl = new List<Pt> { p.Current };            // the curve starts at the current point
             var knots = new List<double> { r.Num("C") };
@@ -210,7 +210,7 @@ namespace MiriTor.Core.Render
             // partial group is ignored.
             for (int k = 4; k + 3 < args.Count; k += 4)
             {
-                ctrl.Add(new Pt(rel ? args[k] * w : args[k], yrelSet ? args[k + 1] * h : args[k + 1]));
+                ctrl.Add(new Pt(xRel ? args[k] * w : args[k], yRel ? args[k + 1] * h : args[k + 1]));
                 knots.Add(args[k + 2]); wts.Add(args[k + 3]);
             }
             ctrl.Add(end);                                    // X,Y is the end point itself
