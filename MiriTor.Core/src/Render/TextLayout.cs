@@ -14,7 +14,6 @@ namespace MiriTor.Core.Render
         public readonly List<Line> Lines = new List<Line>();
         public float Height;
         public float Width;
-        public TextLayout() { }
 
         public static readonly StringFormat Typo;
         /// <summary>
@@ -25,15 +24,15 @@ namespace MiriTor.Core.Render
         private const char LineSep = '\u2028';
         private static readonly object Sync = new object();
         private static readonly Bitmap MeasureBmp = new Bitmap(1, 1);
-        private static readonly Graphics M;
+        private static readonly Graphics MeasureGraphics;
         private static readonly Dictionary<string, Font> FontCache = new Dictionary<string, Font>();
         private static readonly Dictionary<string, FontFamily> Families = new Dictionary<string, FontFamily>(StringComparer.OrdinalIgnoreCase);
 
         static TextLayout()
         {
-            M = Graphics.FromImage(MeasureBmp);
-            M.PageUnit = GraphicsUnit.Pixel;
-            M.TextRenderingHint = TextRenderingHint.AntiAlias;
+            MeasureGraphics = Graphics.FromImage(MeasureBmp);
+            MeasureGraphics.PageUnit = GraphicsUnit.Pixel;
+            MeasureGraphics.TextRenderingHint = TextRenderingHint.AntiAlias;
             Typo = (StringFormat)StringFormat.GenericTypographic.Clone();
             // NoWrap and MeasureTrailingSpaces make MeasureString return the full advance of a
             // token including its trailing spaces, which the wrap loop relies on.
@@ -117,7 +116,7 @@ namespace MiriTor.Core.Render
             lock (Sync)
             {
                 Font f = FontFor(c, K);
-                SizeF sz = M.MeasureString(s, f, PointF.Empty, Typo);
+                SizeF sz = MeasureGraphics.MeasureString(s, f, PointF.Empty, Typo);
                 return sz.Width / K;
             }
         }
@@ -129,22 +128,22 @@ namespace MiriTor.Core.Render
             // Metrics work at real (unscaled) size. For example, a 12 pt subscript uses an em of
             // 7.44 here.
             float em = (float)EmOf(c);
-            float cell = fam.GetEmHeight(st);
-            ascent = em * fam.GetCellAscent(st) / cell;
-            height = em * fam.GetLineSpacing(st) / cell;
+            float emHeight = fam.GetEmHeight(st);
+            ascent = em * fam.GetCellAscent(st) / emHeight;
+            height = em * fam.GetLineSpacing(st) / emHeight;
         }
 
         private struct WrapState { public List<Line> lines; public Line line; public float x; }
-        private static void NewLine(ref WrapState a)
+        private static void NewLine(ref WrapState state)
         {
-            a.lines.Add(a.line); a.line = new Line(); a.x = 0f;
+            state.lines.Add(state.line); state.line = new Line(); state.x = 0f;
         }
-        private static void AddPiece(string tok, CharFmt f, float w, ref WrapState a)
+        private static void AddPiece(string tok, CharFmt f, float w, ref WrapState state)
         {
-            Piece last = a.line.Pieces.Count > 0 ? a.line.Pieces[a.line.Pieces.Count - 1] : null;
+            Piece last = state.line.Pieces.Count > 0 ? state.line.Pieces[state.line.Pieces.Count - 1] : null;
             if (last != null && ReferenceEquals(last.Fmt, f)) { last.Text += tok; last.W += w; }
-            else a.line.Pieces.Add(new Piece { Text = tok, Fmt = f, X = a.x, W = w });
-            a.x += w;
+            else state.line.Pieces.Add(new Piece { Text = tok, Fmt = f, X = state.x, W = w });
+            state.x += w;
         }
         private static string CaseOf(string s, CharFmt c)
         {
@@ -154,7 +153,7 @@ namespace MiriTor.Core.Render
 
         public static TextLayout Build(List<Para> paras, float width)
         {
-            var L = new TextLayout { Width = width };
+            var layout = new TextLayout { Width = width };
             float y = 0f;
             foreach (var p in paras)
             {
@@ -177,10 +176,10 @@ namespace MiriTor.Core.Render
                     runs.Insert(0, new KeyValuePair<string, CharFmt>(bt + " ", runs[0].Value));
                 }
                 // greedy wrap (measured per-run advance profile)
-                WrapState a = new WrapState();
-                a.lines = new List<Line>();
-                a.line = new Line();
-                a.x = indF; // first-line indent
+                WrapState state = new WrapState();
+                state.lines = new List<Line>();
+                state.line = new Line();
+                state.x = indF; // first-line indent
                 // An empty line, such as one made by a trailing break, takes its height from the
                 // paragraph's last run.
                 CharFmt lastFmt = runs.Count > 0 ? runs[runs.Count - 1].Value : null;
@@ -194,7 +193,7 @@ namespace MiriTor.Core.Render
                         char ch = t[i];
                         // A line separator or vertical tab closes the current line even when it is
                         // empty, so consecutive breaks each add a blank line.
-                        if (ch == LineSep || ch == '\u000B') { NewLine(ref a); i++; continue; } // text break (run-local)
+                        if (ch == LineSep || ch == '\u000B') { NewLine(ref state); i++; continue; } // text break (run-local)
                         // token = a whitespace run (tabs count as spaces), or
                         // a word with its trailing spaces
                         int j = i;
@@ -215,7 +214,7 @@ namespace MiriTor.Core.Render
                         // token, never start a new line; they stay as overhang, which TrimWidth
                         // later removes from alignment.
                         float word = tok.EndsWith(" ") ? Measure(tok.TrimEnd(' '), fmt) : w;
-                        if (a.x + word > wrap + 0.01f && a.line.Pieces.Count > 0 && tok.Trim().Length > 0) NewLine(ref a);
+                        if (state.x + word > wrap + 0.01f && state.line.Pieces.Count > 0 && tok.Trim().Length > 0) NewLine(ref state);
                         // Only a token wider than the whole wrap width is split, character by
                         // character, at the widest prefix that still fits the remaining width. A
                         // single character with spaces is never split.
@@ -228,35 +227,35 @@ namespace MiriTor.Core.Render
                                 float wq = Measure(acc.ToString() + q, fmt);
                                 // acc.Length > 0 guarantees at least one character per line, so a
                                 // glyph wider than the line cannot loop forever.
-                                if (a.x + wq > wrap && acc.Length > 0)
+                                if (state.x + wq > wrap && acc.Length > 0)
                                 {
-                                    AddPiece(acc.ToString(), fmt, Measure(acc.ToString(), fmt), ref a);
-                                    NewLine(ref a); acc.Clear();
+                                    AddPiece(acc.ToString(), fmt, Measure(acc.ToString(), fmt), ref state);
+                                    NewLine(ref state); acc.Clear();
                                 }
                                 acc.Append(q);
                             }
-                            if (acc.Length > 0) AddPiece(acc.ToString(), fmt, Measure(acc.ToString(), fmt), ref a);
+                            if (acc.Length > 0) AddPiece(acc.ToString(), fmt, Measure(acc.ToString(), fmt), ref state);
                         }
-                        else AddPiece(tok, fmt, w, ref a);
+                        else AddPiece(tok, fmt, w, ref state);
                     }
                 }
-                a.lines.Add(a.line);
+                state.lines.Add(state.line);
 
-                foreach (var ln in a.lines)
+                foreach (var ln in state.lines)
                 {
                     // ln height = tallest run's own font line spacing + line
                     // spacing rule; ascent = tallest run's own ascent.
-                    float runDesc = 0f;
+                    float runAscent = 0f;
                     float runH = 0f;
-                    if (ln.Pieces.Count == 0 && lastFmt != null) Metrics(lastFmt, out runDesc, out runH);
+                    if (ln.Pieces.Count == 0 && lastFmt != null) Metrics(lastFmt, out runAscent, out runH);
                     foreach (var pc in ln.Pieces)
                     {
                         float asc, h;
                         Metrics(pc.Fmt, out asc, out h);
-                        runDesc = Math.Max(runDesc, asc);
+                        runAscent = Math.Max(runAscent, asc);
                         runH = Math.Max(runH, h);
                     }
-                    if (runH == 0f) { runH = 12f; runDesc = 10f; }
+                    if (runH == 0f) { runH = 12f; runAscent = 10f; }
                     float maxPt = 0f;
                     foreach (var pc in ln.Pieces) maxPt = Math.Max(maxPt, (float)pc.Fmt.SizePt);
                     if (maxPt == 0f && lastFmt != null) maxPt = (float)lastFmt.SizePt;
@@ -270,7 +269,7 @@ namespace MiriTor.Core.Render
                     ln.Height = lh;
                     // Extra leading (lh - runH) is split evenly above and below, which centres the
                     // tallest run in the line box.
-                    ln.Ascent = runDesc + (lh - runH) / 2f;
+                    ln.Ascent = runAscent + (lh - runH) / 2f;
                     ln.Y = y;
                     // trimmed width (trailing spaces don't count for alignment)
                     float trim = 0f;
@@ -279,7 +278,7 @@ namespace MiriTor.Core.Render
                         Piece last = ln.Pieces[ln.Pieces.Count - 1];
                         // Only the last piece is trimmed, because trailing spaces can only end a
                         // line.
-                        string tt = last.Text.TrimEnd(Array.Empty<char>());
+                        string tt = last.Text.TrimEnd();
                         if (tt.Length < last.Text.Length)
                             trim = last.W - Measure(tt, last.Fmt);
                     }
@@ -300,8 +299,6 @@ namespace MiriTor.Core.Render
                     foreach (var pc in ln.Pieces)
                     {
                         pc.X += x0;
-                        float asc, h;
-                        Metrics(pc.Fmt, out asc, out h);
                         // baseline from the line's ascent, shifted for super/subscript
                         pc.Baseline = ln.Y + ln.Ascent;
                         // Offsets use the full point size, not the 62% em. For example, a 12 pt
@@ -310,12 +307,12 @@ namespace MiriTor.Core.Render
                         else if (pc.Fmt.Pos == FmtPos.Sub) pc.Baseline += (float)pc.Fmt.SizePt * 0.15f;
                     }
                     y += lh;
-                    L.Lines.Add(ln);
+                    layout.Lines.Add(ln);
                 }
                 y += (float)(pf.SpAfter * 72.0);
             }
-            L.Height = y;
-            return L;
+            layout.Height = y;
+            return layout;
         }
 
         // Draw on a graphics context positioned so block-local coords map
