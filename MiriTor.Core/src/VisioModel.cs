@@ -347,7 +347,7 @@ namespace MiriTor.Core
         public readonly Dictionary<string, string> Properties = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         public readonly List<string> Warnings = new List<string>();
         public string FilePath;
-        public string Format; // "vsdx" | "vdx"
+        public string Format; // the label the reader gives, such as "VSDX (Visio 2013+)"
         public Sheet DocumentSheet;
         public Theme Theme;
 

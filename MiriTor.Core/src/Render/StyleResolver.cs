@@ -178,8 +178,8 @@ namespace MiriTor.Core.Render
             var pat = s.Find("ShdwPattern");
             // A missing or non-numeric pattern means no shadow, and the default ShadowFmt is
             // returned.
-            var visible = pat != null && pat.TryNum(out var p) ? (int)p : 0;
-            if (visible == 0) return f;
+            var pattern = pat != null && pat.TryNum(out var p) ? (int)p : 0;
+            if (pattern == 0) return f;
             f.Visible = true;
             var col = ParseColor(s.Find("ShdwForegnd")) ?? Color.Gray;
             f.Color = WithTrans(col, s.Num("ShdwForegndTrans", 0));
@@ -228,7 +228,7 @@ namespace MiriTor.Core.Render
             if (st != null && st.TryNum(out var sn)) { var si = (int)sn; f.Bold = (si & 1) != 0; f.Italic = (si & 2) != 0; f.Underline = (si & 4) != 0; f.SmallCaps = (si & 8) != 0; }
             var strike = C("Strikethru"); f.Strike = strike != null && strike.TryNum(out var sk) && sk != 0;
             var cse = C("Case"); f.AllCaps = cse != null && cse.TryNum(out var cs) && cs == 1;
-            var pos = C("Pos"); f.Pos = pos != null && pos.TryNum(out var ps) ? (int)ps : 0;
+            var pos = C("Pos"); f.Pos = pos != null && pos.TryNum(out var ps) ? (int)ps : FmtPos.Normal;
             // The point size is kept within 1..1000.
             if (f.SizePt < 1) f.SizePt = 1; if (f.SizePt > 1000) f.SizePt = 1000;
             return f;
@@ -244,7 +244,7 @@ namespace MiriTor.Core.Render
             return new ParaFmt
             {
                 Align = (int)N("HorzAlign", 1), IndFirst = N("IndFirst", 0), IndLeft = N("IndLeft", 0), IndRight = N("IndRight", 0),
-                SpLine = N("SpLine", -1.2), SpBefore = N("SpBef", 0), SpAfter = N("SpAft", 0), Bullet = (int)N("Bullet", 0),
+                SpLine = N("SpLine", -1.2), SpBefore = N("SpBef", 0), SpAfter = N("SpAft", 0), Bullet = (int)N("Bullet", Bullet.None),
                 BulletStr = (r?.Get("BulletStr") ?? r0?.Get("BulletStr"))?.V,
             };
         }
