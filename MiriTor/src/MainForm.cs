@@ -248,9 +248,9 @@ namespace MiriTor
 
             _moreMenu = new ContextMenuStrip { Renderer = new ThemedMenuRenderer(), Font = Theme.Font };
             _miBackground = new ToolStripMenuItem("bg", null, (_, _) =>
-                { _canvas.ShowBackground = !_canvas.ShowBackground; _miBackground.Checked = _canvas.ShowBackground; _canvas.Refresh2(); }) { Checked = true, Name = "bg" };
+                { _canvas.ShowBackground = !_canvas.ShowBackground; _miBackground.Checked = _canvas.ShowBackground; _canvas.Redraw(); }) { Checked = true, Name = "bg" };
             _miGuides = new ToolStripMenuItem("guides", null, (_, _) =>
-                { _canvas.ShowGuides = !_canvas.ShowGuides; _miGuides.Checked = _canvas.ShowGuides; _canvas.Refresh2(); }) { Name = "guides" };
+                { _canvas.ShowGuides = !_canvas.ShowGuides; _miGuides.Checked = _canvas.ShowGuides; _canvas.Redraw(); }) { Name = "guides" };
             _moreMenu.Items.Add(_miBackground);
             _moreMenu.Items.Add(_miGuides);
             _moreMenu.Items.Add(new ToolStripSeparator());
@@ -282,8 +282,8 @@ namespace MiriTor
             }
             TextRenderer.DrawText(g, "Visio Viewer", Theme.FontTitle, new Point(x, S(8)), Theme.Text,
                 TextFormatFlags.NoPadding);
-            int w2 = TextRenderer.MeasureText("Visio Viewer", Theme.FontTitle).Width;
-            TextRenderer.DrawText(g, Log.AppVersion, Theme.FontSmall, new Point(x + w2 + S(6), S(12)),
+            int titleWidth = TextRenderer.MeasureText("Visio Viewer", Theme.FontTitle).Width;
+            TextRenderer.DrawText(g, Log.AppVersion, Theme.FontSmall, new Point(x + titleWidth + S(6), S(12)),
                 Theme.TextFaint, TextFormatFlags.NoPadding);
         }
 
@@ -491,7 +491,7 @@ namespace MiriTor
             _pageIndex = index;
             _canvas.SetPage(_doc, _doc.Pages[index]);
             foreach (Control c in _pageChips.Controls)
-                if (c is Chip ch) ch.On = (int)ch.Tag2! == index;
+                if (c is Chip ch) ch.On = (int)ch.Key! == index;
             var cur = _pageChips.Controls.OfType<Chip>().FirstOrDefault(c => c.On);
             if (cur != null) _pageChips.ScrollControlIntoView(cur);
             _btnPrev.Enabled = index > 0;
@@ -517,7 +517,7 @@ namespace MiriTor
                     var p = _doc.Pages[i];
                     var chip = new Chip(p.Name ?? "#" + (i + 1), p.IsBackground ? "layers" : "file")
                     {
-                        Height = S(32), Tag2 = i, On = i == _pageIndex,
+                        Height = S(32), Key = i, On = i == _pageIndex,
                     };
                     // Copies the loop variable so that each chip's handler keeps its own page
                     // index.
@@ -581,7 +581,7 @@ namespace MiriTor
             _matches.Clear();
             _matchIndex = -1;
             _canvas.Marked.Clear();
-            _canvas.Refresh2();
+            _canvas.Redraw();
         }
 
         private void RunFind()
@@ -630,7 +630,7 @@ namespace MiriTor
             // Only matches on the page shown are marked; Key is the page index stored with each
             // match.
             foreach (var m in _matches) if (m.Key == _pageIndex) _canvas.Marked.Add(m.Value);
-            _canvas.Refresh2();
+            _canvas.Redraw();
         }
 
         // ------------------------------------------------------------- export

@@ -87,7 +87,7 @@ namespace MiriTor.Tests
             Run(f => { }, f =>
             {
                 Assert.Equal("Front", Canvas(f).Page.Name);
-                var chips = All(f).OfType<Chip>().Where(c => c.Tag2 is int).ToList();
+                var chips = All(f).OfType<Chip>().Where(c => c.Key is int).ToList();
                 Assert.Equal(new[] { "Back", "Front" }, chips.Select(c => c.Text));
                 Assert.True(chips[1].On);
                 Assert.Contains(Texts(f), t => t.StartsWith(Strings.Get("opened", "window.vsdx", "VSDX (Visio 2013+)", 2)));

@@ -8,8 +8,8 @@ namespace MiriTor.Ui
     {
         public string Icon { get; set; }
         public Action<Graphics, Rectangle> Swatch { get; set; }
-        /// <summary>Pane-owned state (the filter id).</summary>
-        public object Tag2 { get; set; }
+        /// <summary>Owner-set state (a page chip's page index).</summary>
+        public object Key { get; set; }
         /// <summary>Icon-only square (Outline gutter); the tooltip carries the words.</summary>
         public bool IconOnly { get; set; }
         /// <summary>

@@ -322,7 +322,7 @@ class PageCanvas : Control
         SelectionChanged?.Invoke(null);
     }
 
-    public void Refresh2() { _dirty = true; Invalidate(); }
+    public void Redraw() { _dirty = true; Invalidate(); }
 
     public void Select(Shape? s, bool reveal = false)
     {
