@@ -14,7 +14,7 @@ namespace MiriTor
         /// An unknown key comes back as itself, so a missing entry shows its key on screen rather
         /// than failing.
         /// </summary>
-        public static string Get(string key) => T.TryGetValue(key, out string[] v) ? (English ? v[1] : v[0]) : key;
+        public static string Get(string key) => Texts.TryGetValue(key, out string[] v) ? (English ? v[1] : v[0]) : key;
 
         /// <summary>
         /// The text is a string.Format pattern: a translation with stray braces, or fewer args than
@@ -26,7 +26,7 @@ namespace MiriTor
         /// Every entry needs exactly two items, Lithuanian first then English; a shorter array
         /// makes Get throw when English is on.
         /// </summary>
-        static readonly Dictionary<string, string[]> T = new Dictionary<string, string[]>
+        static readonly Dictionary<string, string[]> Texts = new Dictionary<string, string[]>
         {
             // toolbar tooltips
             { "tip_open", new[] { "Atidaryti", "Open" } },

@@ -13,7 +13,7 @@ namespace MiriTor.Ui
         /// About 30 frames per second. One timer drives every subscribed control, so all beams and
         /// spinners repaint together.
         /// </summary>
-        private static readonly Timer T = new Timer { Interval = 33 };
+        private static readonly Timer Ticker = new Timer { Interval = 33 };
         private static readonly HashSet<Control> Subs = new HashSet<Control>();
         /// <summary>
         /// A single clock shared by every caller keeps every beam and spinner in the same phase,
@@ -24,7 +24,7 @@ namespace MiriTor.Ui
 
         static ScanBeam()
         {
-            T.Tick += (s, e) =>
+            Ticker.Tick += (s, e) =>
             {
                 // Iterates over a copy because disposed controls are removed from the set inside
                 // the loop.
@@ -33,14 +33,14 @@ namespace MiriTor.Ui
                     if (c.IsDisposed) Subs.Remove(c); else c.Invalidate();
                 }
                 // The timer stops once nothing is left to animate. Subscribe restarts it.
-                if (Subs.Count == 0) T.Stop();
+                if (Subs.Count == 0) Ticker.Stop();
             };
         }
 
         public static double Seconds { get { return Clock.Elapsed.TotalSeconds; } }
 
-        public static void Subscribe(Control c) { Subs.Add(c); if (!T.Enabled) T.Start(); }
-        public static void Unsubscribe(Control c) { Subs.Remove(c); if (Subs.Count == 0) T.Stop(); }
+        public static void Subscribe(Control c) { Subs.Add(c); if (!Ticker.Enabled) Ticker.Start(); }
+        public static void Unsubscribe(Control c) { Subs.Remove(c); if (Subs.Count == 0) Ticker.Stop(); }
 
         /// <summary>A soft triangle-wave gradient band sweeping a page top to bottom.</summary>
         public static void Draw(Graphics g, RectangleF page)
@@ -120,17 +120,17 @@ namespace MiriTor.Ui
             /// Tones are read on every access, so a theme switch reaches menus without replacing
             /// the renderer.
             /// </summary>
-            private Color S { get { return Theme.Over(Theme.SurfaceRaised, Theme.Surface); } }
-            private Color H { get { return Theme.Over(Theme.SurfaceHover, Theme.Surface); } }
-            public override Color ToolStripDropDownBackground { get { return S; } }
-            public override Color ImageMarginGradientBegin { get { return S; } }
-            public override Color ImageMarginGradientMiddle { get { return S; } }
-            public override Color ImageMarginGradientEnd { get { return S; } }
+            private Color Surface { get { return Theme.Over(Theme.SurfaceRaised, Theme.Surface); } }
+            private Color Hover { get { return Theme.Over(Theme.SurfaceHover, Theme.Surface); } }
+            public override Color ToolStripDropDownBackground { get { return Surface; } }
+            public override Color ImageMarginGradientBegin { get { return Surface; } }
+            public override Color ImageMarginGradientMiddle { get { return Surface; } }
+            public override Color ImageMarginGradientEnd { get { return Surface; } }
             public override Color MenuBorder { get { return Theme.Over(Theme.BorderStrong, Theme.Surface); } }
-            public override Color MenuItemBorder { get { return H; } }
-            public override Color MenuItemSelected { get { return H; } }
-            public override Color MenuItemSelectedGradientBegin { get { return H; } }
-            public override Color MenuItemSelectedGradientEnd { get { return H; } }
+            public override Color MenuItemBorder { get { return Hover; } }
+            public override Color MenuItemSelected { get { return Hover; } }
+            public override Color MenuItemSelectedGradientBegin { get { return Hover; } }
+            public override Color MenuItemSelectedGradientEnd { get { return Hover; } }
             public override Color SeparatorDark { get { return Theme.Over(Theme.Border, Theme.Surface); } }
             public override Color SeparatorLight { get { return Theme.Over(Theme.Border, Theme.Surface); } }
         }

@@ -7,13 +7,13 @@ namespace MiriTor.Ui
     /// <summary>Tips with a title and an explanation – drawn with the theme's colours.</summary>
     internal static class Tips
     {
-        static readonly ToolTip Tt;
+        static readonly ToolTip Tip;
         static readonly System.Collections.Generic.Dictionary<Control, System.Tuple<string, string>> Map =
             new System.Collections.Generic.Dictionary<Control, System.Tuple<string, string>>();
 
         static Tips()
         {
-            Tt = new ToolTip
+            Tip = new ToolTip
             {
                 OwnerDraw = true,
                 InitialDelay = 350,
@@ -22,19 +22,19 @@ namespace MiriTor.Ui
                 UseAnimation = false,
                 UseFading = false,
             };
-            Tt.Popup += (s, e) =>
+            Tip.Popup += (s, e) =>
             {
                 // Controls whose tip was set elsewhere keep the default size.
                 if (!Map.TryGetValue(e.AssociatedControl, out var tip)) return;
                 // the padding keeps the text away from the edges – roomier with two lines
                 Size sz;
-                using (var _g = e.AssociatedControl.CreateGraphics())
-                    sz = Measure(_g, tip.Item1, tip.Item2);
+                using (var g = e.AssociatedControl.CreateGraphics())
+                    sz = Measure(g, tip.Item1, tip.Item2);
                 // Pad on every side; height is 2 px less to match the drawing, which starts 1 px
                 // higher than Pad.
                 e.ToolTipSize = new Size(sz.Width + Pad * 2, sz.Height + Pad * 2 - 2);
             };
-            Tt.Draw += (s, e) =>
+            Tip.Draw += (s, e) =>
             {
                 var g = e.Graphics;
                 g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
@@ -92,7 +92,7 @@ namespace MiriTor.Ui
             Map[c] = System.Tuple.Create(title, text);
             // The native tooltip needs some non-empty text to pop up at all; the real content
             // comes from Map in Draw.
-            Tt.SetToolTip(c, title ?? text ?? "");
+            Tip.SetToolTip(c, title ?? text ?? "");
             // screen readers (Windows Narrator) read the button by this name instead of its text
             c.AccessibleName = title;
             c.AccessibleDescription = text;
