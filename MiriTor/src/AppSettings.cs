@@ -5,7 +5,7 @@ using System.Linq;
 
 namespace MiriTor
 {
-    // Key=value store in %APPDATA%\MiriTorViewer\settings.ini.
+    // Key=value store in %APPDATA%\JalteVel\settings.ini.
     internal class AppSettings
     {
         /// <summary>

@@ -2,7 +2,7 @@ using System.Drawing;
 using System.Windows.Forms;
 namespace MiriTor.Ui
 {
-    /// <summary>Status pill on a tinted wash (Design/mockup.html .badge): tone-coloured icon,
+    /// <summary>Status pill on a tinted wash: tone-coloured icon,
     /// strong text on a soft same-hue fill.</summary>
     internal class Badge : Control
     {

@@ -4,11 +4,11 @@ using System.Windows.Forms;
 namespace MiriTor.Ui
 {
     /// <summary>A crisp in-app button: flat surface, hairline border, per-theme
-    /// colours, a Lucide icon and optional text \u2014 icon+words for the in-document
+    /// colours, a Lucide icon and optional text — icon+words for the in-document
     /// panes, icon-only for the office title bar.
     ///
     /// Accessibility: a real focus target. FlatStyle.Flat never draws the focus
-    /// rectangle, and AccessibleDescription is not spoken \u2014 so the control advertises
+    /// rectangle, and AccessibleDescription is not spoken — so the control advertises
     /// its name, accepts keyboard commands, and paints its own focus cue.</summary>
     internal class IconButton : Control
     {
@@ -95,7 +95,7 @@ namespace MiriTor.Ui
             base.OnKeyDown(e);
         }
 
-        /// <summary>Programmatic invocation \u2014 the same command a click runs.</summary>
+        /// <summary>Programmatic invocation — the same command a click runs.</summary>
         public void PerformClick() { if (Enabled) OnClick(EventArgs.Empty); }
 
         protected override void OnPaint(PaintEventArgs e)

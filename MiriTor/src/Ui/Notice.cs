@@ -4,9 +4,9 @@ using System.Drawing;
 using System.Windows.Forms;
 namespace MiriTor.Ui
 {
-    /// <summary>Tinted notice strip (Design/mockup.html .notice): hairline border, tone icon
+    /// <summary>Tinted notice strip: hairline border, tone icon
     /// at left pad 12px, text padded past it, optional action flow at right, close button.
-    /// PRODUCT_SPEC: the panel itself is the feedback \u2014 no modal dialogs.</summary>
+    /// The panel itself is the feedback — no modal dialogs.</summary>
     internal class Notice : Panel
     {
         /// <summary>
