@@ -89,15 +89,15 @@ namespace MiriTor.Core
             // they fall below it.
             if (level < MinLevel) return;
 
-            string a;
+            string tag;
             switch (level)
             {
-                case LogLevel.Debug: a = "DBG"; break;
-                case LogLevel.Info: a = "INF"; break;
-                case LogLevel.Warn: a = "WRN"; break;
-                default: a = "ERR"; break;
+                case LogLevel.Debug: tag = "DBG"; break;
+                case LogLevel.Info: tag = "INF"; break;
+                case LogLevel.Warn: tag = "WRN"; break;
+                default: tag = "ERR"; break;
             }
-            var line = DateTime.Now.ToString("HH:mm:ss.fff") + " " + a + " [" + area + "] " + msg;
+            var line = DateTime.Now.ToString("HH:mm:ss.fff") + " " + tag + " [" + area + "] " + msg;
 
             lock (Sync)
             {

@@ -25,7 +25,7 @@ namespace MiriTor
             string feed = Environment.GetEnvironmentVariable("MIRITOR_FEED");
             if (string.IsNullOrEmpty(feed)) feed = DefaultFeed;
             IUpdateSource src = Path.IsPathRooted(feed)
-                ? (IUpdateSource)new SimpleFileSource(new DirectoryInfo(feed))
+                ? new SimpleFileSource(new DirectoryInfo(feed))
                 : new SimpleWebSource(feed);
             _mgr = new UpdateManager(src);
         }

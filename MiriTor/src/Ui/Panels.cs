@@ -132,8 +132,7 @@ partial class InfoPanel : Panel
         // lines.
         if (string.IsNullOrWhiteSpace(value)) return;
         var k = new Label { Text = key, AutoSize = true, ForeColor = Theme.TextMuted, Font = Theme.FontSmall, Margin = new Padding(0, Theme.S(3), Theme.S(8), Theme.S(5)) };
-        var v = new Label { Text = value.Replace("&", "&&"), AutoSize = true, ForeColor = tone ? Theme.Review : Theme.Text, Font = Theme.Font, Margin = new Padding(0, Theme.S(1), 0, Theme.S(5)), UseMnemonic = false };
-        v.Text = value;
+        var v = new Label { Text = value, AutoSize = true, ForeColor = tone ? Theme.Review : Theme.Text, Font = Theme.Font, Margin = new Padding(0, Theme.S(1), 0, Theme.S(5)), UseMnemonic = false };
         v.Cursor = Cursors.IBeam;
         // Clipboard access can throw when another process holds the clipboard; the copy is then
         // skipped.
