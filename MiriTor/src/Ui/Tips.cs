@@ -7,13 +7,13 @@ namespace MiriTor.Ui
     /// <summary>Tips with a title and an explanation – drawn with the theme's colours.</summary>
     internal static class Tips
     {
-        static readonly ToolTip Tip;
+        static readonly ToolTip ToolTip;
         static readonly System.Collections.Generic.Dictionary<Control, System.Tuple<string, string>> Map =
             new System.Collections.Generic.Dictionary<Control, System.Tuple<string, string>>();
 
         static Tips()
         {
-            Tip = new ToolTip
+            ToolTip = new ToolTip
             {
                 OwnerDraw = true,
                 InitialDelay = 350,
@@ -22,7 +22,7 @@ namespace MiriTor.Ui
                 UseAnimation = false,
                 UseFading = false,
             };
-            Tip.Popup += (s, e) =>
+            ToolTip.Popup += (s, e) =>
             {
                 // Controls whose tip was set elsewhere keep the default size.
                 if (!Map.TryGetValue(e.AssociatedControl, out var tip)) return;
@@ -34,7 +34,7 @@ namespace MiriTor.Ui
                 // higher than Pad.
                 e.ToolTipSize = new Size(sz.Width + Pad * 2, sz.Height + Pad * 2 - 2);
             };
-            Tip.Draw += (s, e) =>
+            ToolTip.Draw += (s, e) =>
             {
                 var g = e.Graphics;
                 g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
@@ -92,7 +92,7 @@ namespace MiriTor.Ui
             Map[c] = System.Tuple.Create(title, text);
             // The native tooltip needs some non-empty text to pop up at all; the real content
             // comes from Map in Draw.
-            Tip.SetToolTip(c, title ?? text ?? "");
+            ToolTip.SetToolTip(c, title ?? text ?? "");
             // screen readers (Windows Narrator) read the button by this name instead of its text
             c.AccessibleName = title;
             c.AccessibleDescription = text;
